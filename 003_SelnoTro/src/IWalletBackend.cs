@@ -39,7 +39,7 @@ namespace SelnoTro
         Task<string> GetDebugInfo();
 
         // Gets the balances for all addresses in the wallet
-        Task<AddressBalance[]> GetAddressBalances(int minconf, bool showzerobalance);
+        Task<AddressBalance[]> GetAddressBalances(int minconf, bool showzerobalance = true);
 
         // Gets the votes for all addresses in the wallet
         Task<AddressVote[]> GetAddressVotes();

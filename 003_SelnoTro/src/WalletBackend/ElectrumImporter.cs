@@ -59,7 +59,7 @@ namespace SelnoTro.WalletBackend
             using (var file = File.OpenRead(path))
             {
                 var magic = file.ReadBytes(4);
-                if(magic[0] == 0x51 && magic[1] == 0x6b && magic[2] == 0x49 && magic[2] == 0x46)
+                if(magic[0] == 0x51 && magic[1] == 0x6b && magic[2] == 0x6c && magic[3] == 0x46)
                 {
                     IsEncryptedFile = true;
                     return;
@@ -193,7 +193,7 @@ namespace SelnoTro.WalletBackend
                 file.Seek(0, SeekOrigin.Begin);
 
                 var magic = file.ReadBytes(4);
-                if (magic[0] == 0x51 && magic[1] == 0x6b && magic[2] == 0x49 && magic[2] == 0x46)
+                if (magic[0] == 0x51 && magic[1] == 0x6b && magic[2] == 0x6c && magic[3] == 0x46)
                     yield break;
                 file.Seek(0, SeekOrigin.Begin);
                 var doc = JsonDocument.Parse(file);

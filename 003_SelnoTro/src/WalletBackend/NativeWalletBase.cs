@@ -32,7 +32,7 @@ namespace SelnoTro.WalletBackend
 
 
         protected abstract Task GetSpendableCoins(BitcoinAddress[] addresses, Func<Coin, bool> addCoin);
-        protected abstract Task BroadcastTransaction(Transaction tx);
+        protected abstract Task BroadcastTransaction(NBitcoin.Transaction tx);
 
         public WalletProfile Profile { get; private set; }
 
