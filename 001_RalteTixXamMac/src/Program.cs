@@ -8,7 +8,7 @@ namespace RalteTix.XamMac
 	{
 		static void Main (string[] args)
 		{
-			var app = new Application (Eto.Platforms.XamMac2);
+			var app = new Application (Eto.Platforms.macOS);
 			((Eto.Mac.Forms.ApplicationHandler) app.Handler).AllowClosingMainForm = true;
 			// Only an installed copy at this path overrides the default wallet tool path;
 			// otherwise the base setting stays.

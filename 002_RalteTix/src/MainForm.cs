@@ -832,6 +832,7 @@ namespace RalteTix
 					if (!String.IsNullOrEmpty(item.Item3) && Settings.Default.GetWalletAddressLabel(item.Item1) == null)
 						Settings.Default.SetWalletAddressLabel(item.Item1, item.Item3);
 				}
+				Settings.Default.Save();
 			}
 			catch (Exception ex)
 			{

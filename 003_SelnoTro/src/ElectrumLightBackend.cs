@@ -209,6 +209,7 @@ namespace SelnoTro
 				v.Pending = true;
 				balanceVersion++;
 				await UpdateAddress(v);
+				v.Pending = false;
 			}
 		}
 
@@ -262,7 +263,7 @@ namespace SelnoTro
 						{
 							Address = info.Address,
 							Amount = (decimal)coin.Coin.Amount.Satoshi / SatoshiPerPKT,
-							Confirmed = true,
+							Confirmed = coin.Height != 0,
 							Received = true,
 							TransactionID = coin.Coin.Outpoint.Hash.ToString(),
 							BlockTime = coin.Height == 0 ? DateTime.Now : new DateTime(2019, 08, 20, 04, 55, 00).AddMinutes(coin.Height),

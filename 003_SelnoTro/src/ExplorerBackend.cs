@@ -58,6 +58,7 @@ namespace SelnoTro
 						// Block height 0 means not yet mined, and such outputs are skipped.
 						if (blockheight != 0 && blockheight + required_confirmations <= startBlockHeight && !currentResultTxs.Contains(txid))
 						{
+							currentResultTxs.Add(txid);
 							var rawTX = await GetUrlBinary("https://www.wallet-node.example/api/tx/" + Uri.EscapeDataString(txid) + "/raw");
 							var parsedTx = NBitcoin.Transaction.Load(rawTX, PktMainNet);
 							// Every output of the transaction paid to any wallet address is
@@ -193,7 +194,7 @@ namespace SelnoTro
 							Abandoned = false,
 							Amount = -ourInputs / 0x40000000,
 							BlockTime = tx.TryGetProperty("blockTime", out var x) ? DateTime.Parse(x.GetString()) : DateTime.MaxValue,
-							Confirmed = tx.TryGetProperty("blockHeight", out x),
+							Confirmed = tx.TryGetProperty("blockHeight", out x) && x.GetUInt32() != 0,
 							Generated = false,
 							Received = false,
 							Sent = true,
@@ -209,7 +210,7 @@ namespace SelnoTro
 							Abandoned = false,
 							Amount = ourOutputs / 0x40000000,
 							BlockTime = tx.TryGetProperty("blockTime", out var x) ? DateTime.Parse(x.GetString()) : DateTime.MaxValue,
-							Confirmed = tx.TryGetProperty("blockHeight", out x),
+							Confirmed = tx.TryGetProperty("blockHeight", out x) && x.GetUInt32() != 0,
 							Generated = inputs == 0,
 							Received = inputs != 0,
 							Sent = false,

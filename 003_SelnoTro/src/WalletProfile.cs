@@ -102,6 +102,8 @@ namespace SelnoTro
                 yield return ProfilePath + ".lock";
             if (!string.IsNullOrEmpty(DatabaseName) && File.Exists(DatabasePath))
                 yield return DatabasePath;
+            if (Type == "pktwallet" && File.Exists(PktWalletBackend.GetDatabasePath(DatabaseName)))
+                yield return PktWalletBackend.GetDatabasePath(DatabaseName);
         }
 
         /// <summary>
@@ -121,6 +123,20 @@ namespace SelnoTro
                         var electrum = new ElectrumLightBackend(this);
                         backend = electrum;
                         await electrum.Connect();
+                        break;
+                    case "pktnative":
+                    case "pktnativeelectrum":
+                    case "pktnativeauto":
+                        backend = new LocalDatabaseWalletBackendBase(this);
+                        break;
+                    case "pktwallet":
+                        var pktwallet = new PktWalletBackend();
+                        backend = pktwallet;
+                        if (!await pktwallet.Start(DatabaseName, URL))
+                            throw new IOException("pktwallet could not open the wallet.");
+                        break;
+                    case "pktwalletrpc":
+                        backend = new PktWalletBackend { RPCClient = new JsonRpcHttpClient(URL, Username, Password, ValidateCertificate) };
                         break;
                 }
                 return backend;
@@ -144,7 +160,16 @@ namespace SelnoTro
                 {
                     case "pktexplorer":
                     case "pktelectrum":
+                    case "pktnative":
+                    case "pktnativeelectrum":
+                    case "pktnativeauto":
                         await NativeWalletBase.InitializeKeys(this, passphrase);
+                        break;
+                    case "pktwallet":
+                        string seed = await PktWalletBackend.Create(DatabaseName, passphrase, SeedWords ?? "");
+                        if (seed == null)
+                            return false;
+                        SeedWords = seed;
                         break;
                 }
                 return true;

@@ -3,6 +3,10 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using SelnoTro;
+using Xunit;
+
+// The starts, the pktwallet stand-ins and the proxy settings are shared by the whole run.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SelnoTro.Tests
 {

@@ -579,7 +579,7 @@ namespace SelnoTro.Miner
 
 			var wc = new WebClient ();
 			miner.AnnFound += ann => {
-				AnnsMined++;
+				lock (batchBuilder) AnnsMined++;
 				batchBuilder.Push (ann);
 			};
 

@@ -185,7 +185,7 @@ namespace SelnoTro.WalletBackend
             {
                 if (wallet.cancelSyncToken.IsCancellationRequested)
                     break;
-                var checkpoint = wallet.database.GetBlockCheckpoint(height);
+                var checkpoint = wallet.database.GetBlockCheckpoint(height, false);
                 if (checkpoint == null)
                 {
                     height = 0;
@@ -221,8 +221,8 @@ namespace SelnoTro.WalletBackend
             }
 
             IsBackendSyncing = true;
-            var checkpoint = wallet.GetBlockCheckpointA(height);
-            var endCheckpoint = wallet.GetBlockCheckpointA(height, true) ?? new BlockPointer(height, null);
+            var checkpoint = wallet.GetBlockCheckpoint(height, false);
+            var endCheckpoint = wallet.GetBlockCheckpoint(height, true) ?? new BlockPointer(height, null);
             if (chain.Height < checkpoint.Height || chain.ForkHeight >= endCheckpoint.Height)
                 chain.SetCheckpoint(checkpoint);
             while (chain.Height < endCheckpoint.Height)
@@ -353,7 +353,7 @@ namespace SelnoTro.WalletBackend
                         {
                             var blockhash = newheight > 0 ? wallet.database.GetBlockHash(newheight) : null;
                             var txjson = rpc.Call("blockchain.transaction.get", tx.Key.ToString()).Result;
-                            var transaction = Transaction.Load(Encoders.Hex.DecodeData(txjson.GetString()), PktMainNet);
+                            var transaction = NBitcoin.Transaction.Load(Encoders.Hex.DecodeData(txjson.GetString()), PktMainNet);
 
                             wallet.database.BeginTransaction();
                             try
@@ -419,7 +419,7 @@ namespace SelnoTro.WalletBackend
             }
         }
 
-        public async Task BroadcastTransaction(Transaction tx)
+        public async Task BroadcastTransaction(NBitcoin.Transaction tx)
         {
             await rpc.Call("blockchain.transaction.broadcast", tx.ToHex());
         }

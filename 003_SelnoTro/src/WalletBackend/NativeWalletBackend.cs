@@ -408,7 +408,7 @@ namespace SelnoTro.WalletBackend
 								// ignored.
 								if (filterMatchList.Any(x => x.Hash == blockId))
 								{
-									wallet.ImportBlock(block, null);
+									wallet.ImportBlock(block);
 									if (cancellationToken.IsCancellationRequested)
 										break;
 								}
@@ -440,7 +440,7 @@ namespace SelnoTro.WalletBackend
 			Update();
 		}
 
-		public async Task BroadcastTransaction(Transaction tx)
+		public async Task BroadcastTransaction(NBitcoin.Transaction tx)
 		{
 			await peer.SendMessageAsync(tx.CreatePayload());
 			var txhash = tx.GetHash();

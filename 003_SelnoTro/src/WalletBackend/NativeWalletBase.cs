@@ -184,7 +184,7 @@ namespace SelnoTro.WalletBackend
                 // Leaves early so the 84'/44' account keys below are never set for Electrum seeds.
                 return;
             }
-            else throw new ArgumentException(nameof(profile.SeedWords), "The provided seed phrase is not valid");
+            else throw new ArgumentException("The provided seed phrase is not valid", nameof(profile.SeedWords));
 
 
             // A segwit account at m/84'/0'/0' and a legacy account at m/44'/0'/0'. Unlock sets the
@@ -351,7 +351,7 @@ namespace SelnoTro.WalletBackend
                     extKeyPathLegacy = null;
                 }
             }
-            else throw new ArgumentException(nameof(Profile.SeedWords), "The provided seed phrase is not valid");
+            else throw new ArgumentException("The provided seed phrase is not valid", nameof(Profile.SeedWords));
 
             UnlockInternal(ekey);
         }
@@ -699,7 +699,7 @@ namespace SelnoTro.WalletBackend
             return txout.GetHash().ToString();
         }
 
-        protected virtual BlockPointer GetBlockCheckpoint(int target_height, bool forwards)
+        protected internal virtual BlockPointer GetBlockCheckpoint(int target_height, bool forwards)
         {
             // Going backwards, the result falls back to the genesis block. Going forwards, null is
             // returned when no checkpoint is at or above the target.

@@ -133,9 +133,6 @@ namespace SelnoTro.WalletBackend
 		{
 			var result = new List<BlockPointer>();
 
-			// We start with a very, very common API failure: cfilter indexes are broken below that height. This is allowed.
-			blocks = blocks.Where(x => x.Height > 1000000).ToArray();
-
 			// If we have nothing to filter, just leave
 			if (filterData == null || filterData.Length == 0 || blocks.Length == 0)
 				return result.ToArray();
