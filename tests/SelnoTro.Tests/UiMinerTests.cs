@@ -146,10 +146,8 @@ namespace SelnoTro.Tests
 
             using var second = new UiSession(chain: chain, home: home);
             second.Do("== Closed: Profile manager ==", "select lvwProfiles 1", "click btnLoadWallet");
-            second.WaitFor(" - Two ==", 60, "show");
-            second.Send("wait 12", "show");
-            string after = second.WaitFor("> show") + second.WaitFor("== End ==");
-            Assert.Contains("[tslMining] Label \"Not mining\"", after);
+            string after = second.WaitFor("Starting miner in 10 seconds", 60, "show");
+            after += second.WaitFor("[tslMining] Label \"Not mining\"", 60, "show");
             Assert.DoesNotContain("Start mining at", after);
             Assert.Contains("[tslMining] Label \"Mining block", first.Do("== End ==", "show"));
         }
