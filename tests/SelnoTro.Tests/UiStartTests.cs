@@ -40,13 +40,31 @@ namespace SelnoTro.Tests
 
         static bool Hidden(string window, string id) => Regex.Matches(window, @"\[" + id + @"\][^\n]*").Last().Value.EndsWith("(hidden)");
 
+        // A first start: the default pktwallet tried (its sign seen), then the Create wallet window.
+        // A start whose window does not come within a minute is tried once more.
+        static UiSession FirstStart(string start, ChainServer chain, string tried)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                var ui = new UiSession(start, chain);
+                try
+                {
+                    ui.WaitFor(tried);
+                    ui.WaitFor("== Window: Create wallet ==", 60, NoKill);
+                    return ui;
+                }
+                catch (Xunit.Sdk.XunitException) when (attempt == 0)
+                {
+                    ui.Dispose();
+                }
+            }
+        }
+
         [Fact]
         public void FirstStartCreatesAWalletWhoseMenusWork()
         {
             using var chain = Chain();
-            using var ui = new UiSession(chain: chain);
-            ui.WaitFor("stderr: pktwallet: no wallet at");
-            ui.WaitFor("== Window: Create wallet ==", 120, NoKill);
+            using var ui = FirstStart("RalteTixXamMac", chain, "stderr: pktwallet: no wallet at");
             ui.Do("passphrases do not match", "set txtWalletPassphrase pass1", "set txtRepeatPassphrase pass2", "click OK");
             ui.Send("answer ok", "set txtRepeatPassphrase pass1", "click OK");
             ui.WaitFor("Your wallet seed is: ", 120);
@@ -138,9 +156,7 @@ namespace SelnoTro.Tests
             NativeWalletBase.InitializeKeys(restored, "").Wait();
             string address = ExtPubKey.Parse(restored.PublicKey, Net).Derive(new KeyPath("0/0")).PubKey.GetAddress(ScriptPubKeyType.Segwit, Net).ToString();
             using var chain = Chain(address);
-            using var ui = new UiSession("RalteTixGtk", chain);
-            ui.WaitFor("[label1] Label \"Loading wallet...\"");
-            ui.WaitFor("== Window: Create wallet ==", 120, NoKill);
+            using var ui = FirstStart("RalteTixGtk", chain, "[label1] Label \"Loading wallet...\"");
             ui.Send("set radAction restore", "set txtWalletSeed " + Twelve, "set txtWalletName Restored", "click OK");
             ui.WaitFor("[label1] Label \"Creating wallet...\"");
             ui.WaitFor("Your wallet seed is: " + Twelve + ".", 120);

@@ -233,6 +233,8 @@ namespace SelnoTro.WalletBackend
             uint scanned = (uint)database.GetScanHeight();
             return Task.FromResult(new WalletNetworkInfo
             {
+                // The peer's Monitor runs until the wallet is disposed; ended before, it failed.
+                BackendHasFailed = monitorTask.IsCompleted,
                 BackendIsReady = peer.IsConnected,
                 BackendIsSyncing = peer.IsBackendSyncing,
                 BackendHeight = tip,

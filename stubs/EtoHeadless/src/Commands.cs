@@ -186,11 +186,6 @@ namespace Eto.GtkSharp.Forms
                         throw new CommandException("'" + id + "' is read-only");
                     textBox.Text = value;
                     break;
-                case TextArea textArea:
-                    if (textArea.ReadOnly)
-                        throw new CommandException("'" + id + "' is read-only");
-                    textArea.Text = value.Replace("\\n", "\n");
-                    break;
                 case CheckBox check:
                     check.Checked = ParseBool(value, check.ThreeState);
                     break;
@@ -370,10 +365,6 @@ namespace Eto.GtkSharp.Forms
             }
             if (item == null || (item is ButtonMenuItem button && button.Items.Count > 0))
                 throw new CommandException("menu item '" + path + "' is a submenu");
-            if (item is CheckMenuItem check)
-                check.Checked = !check.Checked;
-            else if (item is RadioMenuItem radio)
-                radio.Checked = true;
             item.PerformClick();
         }
 

@@ -1,5 +1,5 @@
 // Headless stand-in for the Eto Mac/Gtk platform (not the real one): buttons, labels, text boxes,
-// check boxes, radio buttons, numeric steppers, image views and progress bars.
+// check boxes, radio buttons, numeric steppers and image views.
 using System;
 using System.Collections.Generic;
 using Eto.Drawing;
@@ -80,55 +80,6 @@ namespace Eto.GtkSharp.Forms
         public int MaxLength { get; set; }
 
         public char PasswordChar { get; set; } = '*';
-    }
-
-    public class TextAreaHandler : TextControlHandler<TextArea>, TextArea.IHandler
-    {
-        public bool ReadOnly { get; set; }
-
-        public bool Wrap { get; set; } = true;
-
-        public string SelectedText { get; set; }
-
-        public Range<int> Selection { get; set; }
-
-        public int CaretIndex { get; set; }
-
-        public bool AcceptsTab { get; set; } = true;
-
-        public bool AcceptsReturn { get; set; } = true;
-
-        public TextReplacements TextReplacements { get; set; }
-
-        public TextReplacements SupportedTextReplacements => TextReplacements.None;
-
-        public TextAlignment TextAlignment { get; set; }
-
-        public bool SpellCheck { get; set; }
-
-        public bool SpellCheckIsSupported => false;
-
-        public BorderType Border { get; set; }
-
-        public int TextLength => Text.Length;
-
-        public void Append(string text, bool scrollToCursor) => Text += text;
-
-        public void SelectAll()
-        {
-        }
-
-        public void ScrollTo(Range<int> range)
-        {
-        }
-
-        public void ScrollToStart()
-        {
-        }
-
-        public void ScrollToEnd()
-        {
-        }
     }
 
     public class CheckBoxHandler : TextControlHandler<CheckBox>, CheckBox.IHandler
@@ -255,16 +206,5 @@ namespace Eto.GtkSharp.Forms
     public class ImageViewHandler : ControlHandler<ImageView>, ImageView.IHandler
     {
         public Image Image { get; set; }
-    }
-
-    public class ProgressBarHandler : ControlHandler<ProgressBar>, ProgressBar.IHandler
-    {
-        public int MaxValue { get; set; } = 100;
-
-        public int MinValue { get; set; }
-
-        public int Value { get; set; }
-
-        public bool Indeterminate { get; set; }
     }
 }

@@ -248,25 +248,4 @@ namespace Eto.GtkSharp.Forms
     public class CheckBoxCellHandler : WidgetHandlerBase<CheckBoxCell>, CheckBoxCell.IHandler
     {
     }
-
-    public class ImageViewCellHandler : WidgetHandlerBase<ImageViewCell>, ImageViewCell.IHandler
-    {
-        public ImageInterpolation ImageInterpolation { get; set; }
-    }
-
-    public class ImageTextCellHandler : WidgetHandlerBase<ImageTextCell>, ImageTextCell.IHandler
-    {
-        public ImageInterpolation ImageInterpolation { get; set; }
-
-        public TextAlignment TextAlignment { get; set; }
-
-        public VerticalAlignment VerticalAlignment { get; set; }
-
-        public AutoSelectMode AutoSelectMode { get; set; }
-    }
-
-    public class ComboBoxCellHandler : WidgetHandlerBase<ComboBoxCell>, ComboBoxCell.IHandler
-    {
-        public IEnumerable<object> DataStore { get; set; }
-    }
 }

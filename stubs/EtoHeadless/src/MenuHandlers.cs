@@ -58,55 +58,6 @@ namespace Eto.GtkSharp.Forms
     {
     }
 
-    public class CheckMenuItemHandler : MenuItemHandler<CheckMenuItem>, CheckMenuItem.IHandler
-    {
-        bool isChecked;
-
-        public bool Checked
-        {
-            get => isChecked;
-            set
-            {
-                if (isChecked == value)
-                    return;
-                isChecked = value;
-                ((CheckMenuItem.ICallback)Callback).OnCheckedChanged(Widget, EventArgs.Empty);
-            }
-        }
-    }
-
-    public class RadioMenuItemHandler : MenuItemHandler<RadioMenuItem>, RadioMenuItem.IHandler
-    {
-        List<RadioMenuItemHandler> group;
-        bool isChecked;
-
-        public void Create(RadioMenuItem controller)
-        {
-            group = (controller?.Handler as RadioMenuItemHandler)?.group ?? new List<RadioMenuItemHandler>();
-            group.Add(this);
-        }
-
-        public bool Checked
-        {
-            get => isChecked;
-            set
-            {
-                if (isChecked == value)
-                    return;
-                isChecked = value;
-                if (value && group != null)
-                {
-                    foreach (var other in group.ToArray())
-                    {
-                        if (other != this)
-                            other.Checked = false;
-                    }
-                }
-                ((RadioMenuItem.ICallback)Callback).OnCheckedChanged(Widget, EventArgs.Empty);
-            }
-        }
-    }
-
     public class ContextMenuHandler : WidgetHandlerBase<ContextMenu>, ContextMenu.IHandler
     {
         public ContextMenuSystemItems IncludeSystemItems { get; set; }

@@ -40,10 +40,6 @@ namespace Eto.GtkSharp
             Add<Dialog.IHandler>(() => new DialogHandler());
             Add<Panel.IHandler>(() => new PanelHandler());
             Add<TableLayout.IHandler>(() => new TableLayoutHandler());
-            Add<PixelLayout.IHandler>(() => new PixelLayoutHandler());
-            Add<Scrollable.IHandler>(() => new ScrollableHandler());
-            Add<GroupBox.IHandler>(() => new GroupBoxHandler());
-            Add<Splitter.IHandler>(() => new SplitterHandler());
             Add<TabControl.IHandler>(() => new TabControlHandler());
             Add<TabPage.IHandler>(() => new TabPageHandler());
             Add<Button.IHandler>(() => new ButtonHandler());
@@ -51,12 +47,10 @@ namespace Eto.GtkSharp
             Add<Label.IHandler>(() => new LabelHandler());
             Add<TextBox.IHandler>(() => new TextBoxHandler());
             Add<PasswordBox.IHandler>(() => new PasswordBoxHandler());
-            Add<TextArea.IHandler>(() => new TextAreaHandler());
             Add<CheckBox.IHandler>(() => new CheckBoxHandler());
             Add<RadioButton.IHandler>(() => new RadioButtonHandler());
             Add<NumericStepper.IHandler>(() => new NumericStepperHandler());
             Add<ImageView.IHandler>(() => new ImageViewHandler());
-            Add<ProgressBar.IHandler>(() => new ProgressBarHandler());
             Add<DropDown.IHandler>(() => new DropDownHandler());
             Add<ComboBox.IHandler>(() => new ComboBoxHandler());
             Add<ListBox.IHandler>(() => new ListBoxHandler());
@@ -64,21 +58,15 @@ namespace Eto.GtkSharp
             Add<GridColumn.IHandler>(() => new GridColumnHandler());
             Add<TextBoxCell.IHandler>(() => new TextBoxCellHandler());
             Add<CheckBoxCell.IHandler>(() => new CheckBoxCellHandler());
-            Add<ImageViewCell.IHandler>(() => new ImageViewCellHandler());
-            Add<ImageTextCell.IHandler>(() => new ImageTextCellHandler());
-            Add<ComboBoxCell.IHandler>(() => new ComboBoxCellHandler());
             Add<MenuBar.IHandler>(() => new MenuBarHandler());
             Add<ButtonMenuItem.IHandler>(() => new ButtonMenuItemHandler());
             Add<SubMenuItem.IHandler>(() => new SubMenuItemHandler());
-            Add<CheckMenuItem.IHandler>(() => new CheckMenuItemHandler());
-            Add<RadioMenuItem.IHandler>(() => new RadioMenuItemHandler());
             Add<SeparatorMenuItem.IHandler>(() => new SeparatorMenuItemHandler());
             Add<ContextMenu.IHandler>(() => new ContextMenuHandler());
             Add<UITimer.IHandler>(() => new UITimerHandler());
             Add<MessageBox.IHandler>(() => new MessageBoxHandler());
             Add<OpenFileDialog.IHandler>(() => new OpenFileDialogHandler());
             Add<Clipboard.IHandler>(() => new ClipboardHandler());
-            Add<Cursor.IHandler>(() => new CursorHandler());
             Add<Bitmap.IHandler>(() => new BitmapHandler());
             Add<Icon.IHandler>(() => new IconHandler());
         }

@@ -86,7 +86,7 @@ namespace Eto.GtkSharp.Forms
 
         /// <summary>Containers that only arrange other controls; printed only when they have an ID.</summary>
         public static bool IsLayout(Control control) =>
-            control is Container && !(control is TabControl || control is TabPage || control is GroupBox || control is RadioButtonList || control is Window);
+            control is Container && !(control is TabControl || control is TabPage || control is RadioButtonList || control is Window);
 
         public static string TypeName(object widget)
         {
@@ -122,9 +122,6 @@ namespace Eto.GtkSharp.Forms
                 case TextBox textBox:
                     line += " " + Quote(textBox.Text) + (textBox.ReadOnly ? " (readonly)" : "");
                     break;
-                case TextArea textArea:
-                    line += " " + Quote(textArea.Text) + (textArea.ReadOnly ? " (readonly)" : "");
-                    break;
                 case TextControl text:
                     line += " " + Quote(text.Text);
                     break;
@@ -153,14 +150,8 @@ namespace Eto.GtkSharp.Forms
                 case TabPage page:
                     line += " " + Quote(page.Text) + ((page.Parent as TabControl)?.SelectedPage == page ? " (selected)" : "");
                     break;
-                case GroupBox group:
-                    line += " " + Quote(group.Text);
-                    break;
                 case ImageView imageView:
                     line += imageView.Image == null ? " (no image)" : " " + imageView.Image.Size.Width + "x" + imageView.Image.Size.Height;
-                    break;
-                case ProgressBar progress:
-                    line += " " + progress.Value + "/" + progress.MaxValue;
                     break;
             }
             if (!entry.Enabled)
@@ -228,10 +219,6 @@ namespace Eto.GtkSharp.Forms
                     return value == true ? "[x]" : value == false ? "[ ]" : "[-]";
                 case TextBoxCell text:
                     return text.Binding?.GetValue(item) ?? string.Empty;
-                case ImageTextCell imageText:
-                    return imageText.TextBinding?.GetValue(item) ?? string.Empty;
-                case ComboBoxCell combo:
-                    return combo.Binding?.GetValue(item)?.ToString() ?? string.Empty;
                 default:
                     return string.Empty;
             }
@@ -252,8 +239,6 @@ namespace Eto.GtkSharp.Forms
                     continue;
                 }
                 var line = "  menu: " + itemPath;
-                if (item is CheckMenuItem check)
-                    line += check.Checked ? " [x]" : " [ ]";
                 if (!itemEnabled)
                     line += " (disabled)";
                 if (!item.Visible)

@@ -1,5 +1,5 @@
 // Headless stand-in for the Eto Mac/Gtk platform (not the real one): UI timers, message boxes, the
-// open file dialog, the clipboard (kept in memory) and cursors.
+// open file dialog and the clipboard (kept in memory).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -290,25 +290,6 @@ namespace Eto.GtkSharp.Forms
         {
             value = GetObject(type, objectType);
             return value != null;
-        }
-    }
-
-    public class CursorHandler : WidgetHandlerBase<Cursor>, Cursor.IHandler
-    {
-        public void Create(CursorType cursor)
-        {
-        }
-
-        public void Create(Image image, PointF hotspot)
-        {
-        }
-
-        public void Create(string fileName)
-        {
-        }
-
-        public void Create(Stream stream)
-        {
         }
     }
 }
