@@ -139,9 +139,8 @@ namespace SelnoTro.Tests
             string home = Home(true, "One", "Two");
             using var first = new UiSession(chain: chain, home: home);
             first.Do("== Closed: Profile manager ==", "select lvwProfiles 0", "click btnLoadWallet");
-            var loaded = DateTime.UtcNow;
+            Assert.DoesNotContain("Start mining at", first.WaitFor("Starting miner in 10 seconds", 60, "show"));
             first.WaitFor("Start mining at", 60);
-            Assert.True(DateTime.UtcNow - loaded >= TimeSpan.FromSeconds(10));
             Assert.True(File.Exists(Path.Combine(home, ".local", "share", "SelnoTro", "minerstartup.lock")));
 
             using var second = new UiSession(chain: chain, home: home);

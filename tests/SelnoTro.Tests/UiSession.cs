@@ -69,8 +69,15 @@ namespace SelnoTro.Tests
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             var resend = DateTime.UtcNow;
+            bool exited = false;
             while (true)
             {
+                // Once the program has ended, its last lines are read before the output is searched.
+                if (!exited && process.HasExited)
+                {
+                    process.WaitForExit();
+                    exited = true;
+                }
                 if (repeat != null && DateTime.UtcNow >= resend && !process.HasExited)
                 {
                     Send(repeat);
@@ -86,7 +93,7 @@ namespace SelnoTro.Tests
                         read = at + text.Length;
                         return seen;
                     }
-                    if (DateTime.UtcNow > until || process.HasExited)
+                    if (DateTime.UtcNow > until || exited)
                         Assert.Fail("'" + text + "' not seen in:\n" + all.Substring(read));
                 }
                 Thread.Sleep(50);
