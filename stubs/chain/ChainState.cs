@@ -91,11 +91,6 @@ namespace ChainStandIn
             lock (sync) return mempool.ToList();
         }
 
-        public TxRecord SpenderOf(OutPoint outpoint)
-        {
-            lock (sync) return spentBy.TryGetValue(outpoint, out var record) ? record : null;
-        }
-
         public Script FindScript(string scripthash)
         {
             lock (sync) return scriptsByHash.TryGetValue(scripthash, out var script) ? script : null;
@@ -109,6 +104,23 @@ namespace ChainStandIn
             lock (sync)
                 return records.Where(r => r.Tx.Outputs.Any(o => o.ScriptPubKey == script) ||
                     (r.Prevouts != null && r.Prevouts.Any(o => o.ScriptPubKey == script))).ToList();
+        }
+
+        /// <summary>
+        /// Each output to a script: its transaction, its value and the transaction that spends
+        /// it (null when none), in chain order, the mempool last.
+        /// </summary>
+        public List<Tuple<TxRecord, long, TxRecord>> Outputs(Script script)
+        {
+            lock (sync)
+            {
+                var result = new List<Tuple<TxRecord, long, TxRecord>>();
+                foreach (var r in records)
+                    for (int i = 0; i < r.Tx.Outputs.Count; i++)
+                        if (r.Tx.Outputs[i].ScriptPubKey == script)
+                            result.Add(Tuple.Create(r, r.Tx.Outputs[i].Value.Satoshi, spentBy.TryGetValue(new OutPoint(r.Id, i), out var spender) ? spender : null));
+                return result;
+            }
         }
 
         /// <summary>

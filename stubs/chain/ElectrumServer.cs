@@ -240,21 +240,15 @@ namespace ChainStandIn
             var script = chain.FindScript(scripthash);
             if (script != null)
             {
-                foreach (var r in chain.History(script))
+                foreach (var output in chain.Outputs(script))
                 {
-                    for (int i = 0; i < r.Tx.Outputs.Count; i++)
-                    {
-                        if (r.Tx.Outputs[i].ScriptPubKey != script)
-                            continue;
-                        long value = r.Tx.Outputs[i].Value.Satoshi;
-                        var spender = chain.SpenderOf(new OutPoint(r.Id, i));
-                        if (r.Height < 0)
-                            unconfirmed += value;
-                        else if (spender == null || spender.Height < 0)
-                            confirmed += value;
-                        if (spender != null && spender.Height < 0)
-                            unconfirmed -= value;
-                    }
+                    var spender = output.Item3;
+                    if (output.Item1.Height < 0)
+                        unconfirmed += output.Item2;
+                    else if (spender == null || spender.Height < 0)
+                        confirmed += output.Item2;
+                    if (spender != null && spender.Height < 0)
+                        unconfirmed -= output.Item2;
                 }
             }
             return new Dictionary<string, object> { ["confirmed"] = confirmed, ["unconfirmed"] = unconfirmed };

@@ -84,23 +84,17 @@ namespace ChainStandIn
         {
             long balance = 0, spending = 0, unconfirmed = 0;
             int count = 0;
-            foreach (var r in chain.History(script))
+            foreach (var output in chain.Outputs(script))
             {
-                for (int i = 0; i < r.Tx.Outputs.Count; i++)
+                var spender = output.Item3;
+                if (output.Item1.Height < 0)
+                    unconfirmed += output.Item2;
+                else if (spender == null || spender.Height < 0)
                 {
-                    if (r.Tx.Outputs[i].ScriptPubKey != script)
-                        continue;
-                    long value = r.Tx.Outputs[i].Value.Satoshi;
-                    var spender = chain.SpenderOf(new OutPoint(r.Id, i));
-                    if (r.Height < 0)
-                        unconfirmed += value;
-                    else if (spender == null || spender.Height < 0)
-                    {
-                        balance += value;
-                        count++;
-                        if (spender != null)
-                            spending += value;
-                    }
+                    balance += output.Item2;
+                    count++;
+                    if (spender != null)
+                        spending += output.Item2;
                 }
             }
             return FrontResponse.Json(new

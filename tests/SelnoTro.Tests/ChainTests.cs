@@ -36,13 +36,6 @@ namespace SelnoTro.Tests
             return await profile.Open();
         }
 
-        static async Task WaitFor(Func<Task<bool>> condition)
-        {
-            for (int i = 0; i < 100 && !await condition(); i++)
-                await Task.Delay(100);
-            Assert.True(await condition());
-        }
-
         [Fact]
         public async Task ExplorerWalletSendsFollowingThePagingAndSeesItSentThenReceived()
         {
@@ -89,11 +82,11 @@ namespace SelnoTro.Tests
             string a0 = await wallet.GetNewAddress(false);
             server.Pay(a0, 2m);
             server.Mine();
-            await WaitFor(async () => (await wallet.GetTransactions(0, 50)).Any(t => t.Address == a0 && t.Amount == 2m && t.Confirmed));
+            await ChainFixture.Until(async () => (await wallet.GetTransactions(0, 50)).Any(t => t.Address == a0 && t.Amount == 2m && t.Confirmed), 100);
             Assert.Equal(2m, (await wallet.GetAddressBalances(0, true)).Single(b => b.Address == a0).Spendable);
 
             string a1 = await wallet.GetNewAddress(false);
-            await WaitFor(async () => !(await wallet.GetNetworkInfo()).BackendIsSyncing);
+            await ChainFixture.Until(async () => !(await wallet.GetNetworkInfo()).BackendIsSyncing, 100);
             await wallet.Unlock("", 60);
             string txid = await wallet.SendFrom(a1, 1.5m, null);
             var sent = await wallet.GetTransactions(0, 50);
@@ -101,10 +94,10 @@ namespace SelnoTro.Tests
             Assert.Contains(sent, t => t.Address == a1 && t.Amount == 1.5m);
 
             server.Mine();
-            await WaitFor(async () => (await wallet.GetTransactions(0, 50)).All(t => t.Confirmed));
+            await ChainFixture.Until(async () => (await wallet.GetTransactions(0, 50)).All(t => t.Confirmed), 100);
             await wallet.BeginResync(false, null);
             await wallet.GetNewAddress(false);
-            await WaitFor(async () => !(await wallet.GetNetworkInfo()).BackendIsSyncing);
+            await ChainFixture.Until(async () => !(await wallet.GetNetworkInfo()).BackendIsSyncing, 100);
             Assert.Equal(server.Height, (int)(await wallet.GetNetworkInfo()).CurrentHeight);
         }
 

@@ -158,6 +158,14 @@ namespace SelnoTro.Tests
 
         public static string Seed(int n) => string.Concat(Enumerable.Repeat(n.ToString("x2"), 16));
 
+        // Polls the condition every tenth of a second, at most the given tenths.
+        public static async Task Until(Func<Task<bool>> condition, int tenths = 300)
+        {
+            for (int i = 0; i < tenths && !await condition(); i++)
+                await Task.Delay(100);
+            Assert.True(await condition(), "timed out");
+        }
+
         public static string Address(int seed, bool legacy)
         {
             var key = ExtKey.CreateFromSeed(Encoders.Hex.DecodeData(Seed(seed))).Derive(new KeyPath(legacy ? "m/44'/0'/0'/0/0" : "m/84'/0'/0'/0/0"));
@@ -221,19 +229,12 @@ namespace SelnoTro.Tests
             this.chain = chain;
         }
 
-        static async Task Until(Func<Task<bool>> condition)
-        {
-            for (int i = 0; i < 300 && !await condition(); i++)
-                await Task.Delay(100);
-            Assert.True(await condition(), "timed out");
-        }
-
         async Task<IWalletBackend> Open(WalletProfile profile)
         {
             profile.URL = profile.Type == "pktnative" ? "127.0.0.1:" + chain.Server.P2PPort : profile.Type == "pktnativeelectrum" ? "tcp://127.0.0.1:" + chain.Server.ElectrumPort : null;
             var wallet = await profile.Open();
             await wallet.Unlock("", 60);
-            await Until(async () => (await wallet.GetNetworkInfo()).BackendIsReady);
+            await ChainFixture.Until(async () => (await wallet.GetNetworkInfo()).BackendIsReady);
             return wallet;
         }
 
@@ -282,7 +283,7 @@ namespace SelnoTro.Tests
                 Assert.Equal(2m, (await Balance(wallet, to)).Unconfirmed);
 
                 chain.Server.Mine();
-                await Until(async () => (await Balance(wallet, to)).Spendable == 2m);
+                await ChainFixture.Until(async () => (await Balance(wallet, to)).Spendable == 2m);
                 Assert.Equal(chain.Server.Height, (int)(await wallet.GetNetworkInfo()).CurrentHeight);
             }
         }
@@ -311,7 +312,7 @@ namespace SelnoTro.Tests
             {
                 Assert.Equal(created.Item3, await wallet.GetWalletSeed());
                 var status = new UITasks();
-                await Until(async () => (await status.GetSyncStatus(wallet)).Item2 == "Up to date at " + chain.Server.Height);
+                await ChainFixture.Until(async () => (await status.GetSyncStatus(wallet)).Item2 == "Up to date at " + chain.Server.Height);
                 string address = await wallet.GetNewAddress(false);
                 Assert.Equal(0m, (await Balance(wallet, address)).Total);
             }
@@ -332,7 +333,7 @@ namespace SelnoTro.Tests
 
                 chain.Server.Mine(2);
                 await wallet.SetVote(segwit, null, true);
-                await Until(async () => (await wallet.GetNetworkInfo()).CurrentHeight == chain.Server.Height);
+                await ChainFixture.Until(async () => (await wallet.GetNetworkInfo()).CurrentHeight == chain.Server.Height);
                 var votes = await wallet.GetAddressVotes();
                 Assert.Null(votes.Single(x => x.Address == segwit).NSVoteFor);
                 Assert.True(votes.Single(x => x.Address == segwit).NSCandidate);
@@ -348,7 +349,7 @@ namespace SelnoTro.Tests
                 string wif = chain.Imported.GetWif(PacketCrypt.Instance.Mainnet).ToString();
                 string address = chain.Imported.PubKey.GetAddress(ScriptPubKeyType.Segwit, PacketCrypt.Instance.Mainnet).ToString();
                 await wallet.ImportPrivateKey(wif, false);
-                await Until(async () => (await Balance(wallet, address)).Spendable == 3m);
+                await ChainFixture.Until(async () => (await Balance(wallet, address)).Spendable == 3m);
                 Assert.Equal("p2wpkh:" + wif, await wallet.GetPrivateKey(address));
             }
         }
