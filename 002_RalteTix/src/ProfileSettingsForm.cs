@@ -86,8 +86,8 @@ namespace RalteTix
                     if (isNew)
                         profile.SeedWords = txtSeedWords.Text;
                     break;
-                // Only the RPC backend takes username, password and certificate check; other types
-                // keep their stored values.
+                // Only the RPC backend takes username and password, and it and the Electrum backend
+                // the certificate check; other types keep their stored values.
                 case "pktwalletrpc":
                     profile.URL = txtServerUrl.Text;
                     profile.Username = txtServerUsername.Text;
@@ -100,6 +100,7 @@ namespace RalteTix
                     break;
                 case "pktelectrum":
                     profile.URL = txtServerUrl.Text;
+                    profile.ValidateCertificate = chkValidateSSLCertificate.Checked == true;
                     if (isNew)
                         profile.SeedWords = txtSeedWords.Text;
                     break;

@@ -139,6 +139,7 @@ namespace SelnoTro
                         backend = new PktWalletBackend { RPCClient = new JsonRpcHttpClient(URL, Username, Password, ValidateCertificate) };
                         break;
                 }
+                Settings.CurrentProfile = this;
                 return backend;
             }
             catch (Exception e)
