@@ -240,8 +240,8 @@ namespace SelnoTro.Tests
 
         /// <summary>
         /// A profile restored from seed n, as ProfileSettingsForm makes it, opened with its first
-        /// segwit and legacy addresses; the database is then dropped and synced from genesis, as
-        /// a restored wallet needs for its addresses' history.
+        /// segwit and legacy addresses; the wallet then resyncs from block 2, where the addresses
+        /// were first paid, as a restored wallet needs for its addresses' history.
         /// </summary>
         async Task<IWalletBackend> Restore(string type, int seed)
         {
@@ -251,7 +251,7 @@ namespace SelnoTro.Tests
             var wallet = await Open(profile);
             Assert.Equal(ChainFixture.Address(seed, false), await wallet.GetNewAddress(false));
             Assert.Equal(ChainFixture.Address(seed, true), await wallet.GetNewAddress(true));
-            await wallet.BeginResync(true, 0);
+            await wallet.BeginResync(false, 2);
             return wallet;
         }
 

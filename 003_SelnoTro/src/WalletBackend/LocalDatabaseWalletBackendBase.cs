@@ -197,7 +197,8 @@ namespace SelnoTro.WalletBackend
         }
 
         /// <summary>
-        /// Stops the running sync, forgets the blocks from startBlockHeight on (dropDb) or marks
+        /// Stops the running sync, forgets the blocks from startBlockHeight on (dropDb, or a given
+        /// height: the peers store only some headers and scan from the highest one left) or marks
         /// them to be scanned again, and has the peer sync; the task ends with that sync.
         /// </summary>
         public Task BeginResync(bool dropDb, int? startBlockHeight)
@@ -206,7 +207,7 @@ namespace SelnoTro.WalletBackend
             return Task.Run(() =>
             {
                 lock (syncLock)
-                    database.Reset(dropDb, startBlockHeight ?? 0);
+                    database.Reset(dropDb || startBlockHeight != null, startBlockHeight ?? 0);
                 balanceVersion++;
                 peer.BeginResync();
             });
