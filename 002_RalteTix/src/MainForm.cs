@@ -1001,11 +1001,11 @@ namespace RalteTix
 				uint accepted = miner.AnnsAccepted - lastAnnAccepted;
 				uint rejected = miner.AnnsRejected - lastAnnRejected;
 				uint dropped = miner.AnnsDropped - lastAnnDropped;
-				// Stats are recomputed every 10 ticks, so dividing the 10-tick delta by 10 gives a
-				// per-tick average shown as kB/s.
-				miningUploadStats = string.Format(", {0} kB/s accepted", accepted / 10);
+				// Stats are recomputed every 10 ticks of 2 seconds, so dividing the delta by the 20
+				// seconds they span gives kB/s.
+				miningUploadStats = string.Format(", {0} kB/s accepted", accepted / 20);
 				if (rejected > 0 || dropped > 0)
-					miningUploadStats += string.Format(", {0} kB/s dropped", (rejected + dropped) / 10);
+					miningUploadStats += string.Format(", {0} kB/s dropped", (rejected + dropped) / 20);
 				// Advancing the baselines by the delta rather than re-reading the miner keeps them
 				// in step with the exact values used for this report.
 				lastAnnAccepted += accepted;

@@ -3,6 +3,7 @@
 // command line and for tests in the same process.
 using NBitcoin;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -66,6 +67,11 @@ namespace ChainStandIn
 
         public X509Certificate2 CaCertificate => authority.Certificate;
 
+        /// <summary>
+        /// The announcements the pool accepted, by the address they pay (x-pc-payto).
+        /// </summary>
+        public ConcurrentDictionary<string, long> PoolAccepted { get; } = new ConcurrentDictionary<string, long>();
+
         public int Height => chain.Height;
 
         public void Start()
@@ -89,7 +95,7 @@ namespace ChainStandIn
             front = new HttpFront(authority, HttpPort);
             HttpPort = front.Port;
             new FrontRoutes(chain, this, front);
-            new PoolRoutes(chain, front);
+            new PoolRoutes(chain, front, PoolAccepted);
 
             if (MineInterval > 0)
                 mineTimer = new Timer(_ =>

@@ -1,7 +1,9 @@
 // Stand-in for the announcement mining pool behind www.pkt.world: the work the wallet's
 // PoolMiner polls (/wallet/miner.json: the chain stand-in's tip) and the upload handler it names,
-// which counts the announcements of each posted batch as a pool would (no proof of work checked).
+// which counts the announcements of each posted batch and credits the accepted ones to the address
+// they pay, as a pool would (no proof of work checked).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -15,12 +17,14 @@ namespace ChainStandIn
         static readonly uint[] AllowedTargets = { 0x2000ffff, 0x2001ffff, 0x2003ffff };
 
         readonly ChainState chain;
+        readonly ConcurrentDictionary<string, long> credited;
         readonly HashSet<string> seen = new HashSet<string>();
         int seenHeight = -1;
 
-        public PoolRoutes(ChainState chain, HttpFront front)
+        public PoolRoutes(ChainState chain, HttpFront front, ConcurrentDictionary<string, long> credited)
         {
             this.chain = chain;
+            this.credited = credited;
             front.AddRoute("www.pkt.world", "/wallet/miner.json", Work);
             front.AddRoute("www.pkt.world", "/wallet/ann/", Upload);
         }
@@ -72,6 +76,7 @@ namespace ChainStandIn
                         accepted++;
                 }
             }
+            credited.AddOrUpdate(payto, accepted, (_, n) => n + accepted);
             return FrontResponse.Json(new
             {
                 result = new { accepted, dup, inval, badHash = 0, runt = request.Body.Length % 1024 == 0 ? 0 : 1, internalErr = 0 }

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using ChainStandIn;
 using NBitcoin;
 using NBitcoin.Altcoins;
@@ -108,7 +110,7 @@ namespace SelnoTro.Tests
         public void StartWithoutAddressOpensSettingsThenMinesUploadsRestartsOnChangeAndStops()
         {
             using var ui = new UiSession(chain: chain, home: Home(false, "One"));
-            var a = Open(ui, 1);
+            var a = Open(ui, 2);
             ui.Do("== Window: Miner settings ==", "menu Miner/Start");
             ui.Do("== Closed: Miner settings ==", "set cmbWalletAddress " + a[0], "click Apply");
             ui.WaitFor("Start mining at");
@@ -122,8 +124,9 @@ namespace SelnoTro.Tests
             Assert.Matches("Mining block " + chain.Height + @" @ \d+: \d+ Ke/s, [1-9]\d* kB/s accepted", status);
 
             ui.Do("== Window: Miner settings ==", "menu Miner/Settings");
-            ui.Do("== Closed: Miner settings ==", "set nudThreads 1", "click Apply");
+            ui.Do("== Closed: Miner settings ==", "set cmbWalletAddress " + a[1], "set nudThreads 1", "click Apply");
             ui.WaitFor("Start mining at");
+            ChainFixture.Until(() => Task.FromResult(chain.PoolAccepted.GetValueOrDefault(a[1]) > 0), 600).Wait();
             ui.Send("menu Miner/Stop");
             ui.WaitFor("[tslMining] Label \"Not mining\"", 30, "show");
             ui.WaitFor("menu: Miner/Start");

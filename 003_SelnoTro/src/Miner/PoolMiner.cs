@@ -480,6 +480,7 @@ namespace SelnoTro.Miner
 			Stop ();
 			stop = false;
 			this.wallet = wallet;
+			uploaders = new AnnUploader[0];
 			this.threads = threads;
 
 			var supported = GetSupportedModes ();
