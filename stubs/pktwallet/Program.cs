@@ -469,14 +469,7 @@ namespace PktwalletStub
         /// </summary>
         static string Send(string to, decimal amount, string[] from)
         {
-            try
-            {
-                BitcoinAddress.Create(to, Net);
-            }
-            catch (FormatException)
-            {
-                throw new RpcError(-5, "Invalid address: " + to);
-            }
+            CheckAddress(to);
             var coins = S.Coins.Where(x => !x.Spent && x.Height > 0 && (from.Length == 0 || from.Contains(x.Address))).ToList();
             decimal total = coins.Sum(x => x.Amount);
             if (amount == 0)
@@ -499,14 +492,29 @@ namespace PktwalletStub
             return txid;
         }
 
+        static void CheckAddress(string address)
+        {
+            try
+            {
+                BitcoinAddress.Create(address, Net);
+            }
+            catch (FormatException)
+            {
+                throw new RpcError(-5, "Invalid address: " + address);
+            }
+        }
+
         /// <summary>
-        /// A vote is a send of the address's coins to itself that carries the vote.
+        /// A vote is a send of the address's coins to itself that carries the vote; an empty
+        /// vote-for withdraws it.
         /// </summary>
         static string SendVote(string from, string voteFor, bool candidate)
         {
             RequireUnlocked();
             if (FindAddress(from) == null)
                 throw new RpcError(-4, "Address not found in wallet");
+            if (!string.IsNullOrEmpty(voteFor))
+                CheckAddress(voteFor);
             string txid = Send(from, 0, new[] { from });
             S.Votes[from] = new Vote { For = voteFor, Candidate = candidate, Time = Now };
             return txid;
