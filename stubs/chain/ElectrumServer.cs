@@ -45,10 +45,8 @@ namespace ChainStandIn
         {
             this.chain = chain;
             this.authority = authority;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
             chain.Changed += OnChanged;
-            _ = AcceptLoop();
+            listener = Loopback.Listen(port, client => _ = Serve(client));
         }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -60,23 +58,6 @@ namespace ChainStandIn
             lock (sessions)
                 foreach (var session in sessions)
                     session.Client.Dispose();
-        }
-
-        async Task AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                _ = Serve(client);
-            }
         }
 
         async Task Serve(TcpClient client)

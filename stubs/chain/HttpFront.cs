@@ -110,9 +110,7 @@ namespace ChainStandIn
         public HttpFront(CertificateAuthority authority, int port)
         {
             this.authority = authority;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            _ = AcceptLoop();
+            listener = Loopback.Listen(port, Accept);
         }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -135,23 +133,11 @@ namespace ChainStandIn
                 routes.Add(new Route { Host = host, Prefix = pathPrefix, Handler = handler });
         }
 
-        async Task AcceptLoop()
+        void Accept(TcpClient client)
         {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                lock (clients)
-                    clients.Add(client);
-                _ = Serve(client);
-            }
+            lock (clients)
+                clients.Add(client);
+            _ = Serve(client);
         }
 
         async Task Serve(TcpClient client)

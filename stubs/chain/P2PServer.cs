@@ -47,10 +47,8 @@ namespace ChainStandIn
         public P2PServer(ChainState chain, int port)
         {
             this.chain = chain;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
             chain.Changed += OnChanged;
-            _ = AcceptLoop();
+            listener = Loopback.Listen(port, Accept);
         }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -65,24 +63,12 @@ namespace ChainStandIn
                     peer.Client.Dispose();
         }
 
-        async Task AcceptLoop()
+        void Accept(TcpClient client)
         {
-            while (!stop.IsCancellationRequested)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync(stop.Token);
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                var peer = new Peer { Client = client, Stream = client.GetStream() };
-                lock (peers)
-                    peers.Add(peer);
-                _ = Task.Factory.StartNew(() => Serve(peer), TaskCreationOptions.LongRunning);
-            }
+            var peer = new Peer { Client = client, Stream = client.GetStream() };
+            lock (peers)
+                peers.Add(peer);
+            _ = Task.Factory.StartNew(() => Serve(peer), TaskCreationOptions.LongRunning);
         }
 
         void Serve(Peer peer)

@@ -30,6 +30,18 @@ namespace Eto.GtkSharp.Forms
         /// <summary>The widget's callback object (ICallback of its type), used to raise its events.</summary>
         protected object Callback => ((ICallbackSource)Widget).Callback;
 
+        /// <summary>
+        /// Stores the value in the field; true when it differs from the old one, so that the
+        /// caller raises the widget's change event.
+        /// </summary>
+        protected static bool Change<T>(ref T field, T value)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+            field = value;
+            return true;
+        }
+
         public virtual void Initialize()
         {
         }
@@ -62,10 +74,8 @@ namespace Eto.GtkSharp.Forms
             get => size;
             set
             {
-                if (size == value)
-                    return;
-                size = value;
-                ControlCallback.OnSizeChanged(Widget, EventArgs.Empty);
+                if (Change(ref size, value))
+                    ControlCallback.OnSizeChanged(Widget, EventArgs.Empty);
             }
         }
 
@@ -86,10 +96,8 @@ namespace Eto.GtkSharp.Forms
             get => enabled;
             set
             {
-                if (enabled == value)
-                    return;
-                enabled = value;
-                ControlCallback.OnEnabledChanged(Widget, EventArgs.Empty);
+                if (Change(ref enabled, value))
+                    ControlCallback.OnEnabledChanged(Widget, EventArgs.Empty);
             }
         }
 
@@ -211,10 +219,8 @@ namespace Eto.GtkSharp.Forms
             set
             {
                 value = value ?? string.Empty;
-                if (text == value)
-                    return;
-                text = value;
-                ((TextControl.ICallback)Callback).OnTextChanged(Widget, EventArgs.Empty);
+                if (Change(ref text, value))
+                    ((TextControl.ICallback)Callback).OnTextChanged(Widget, EventArgs.Empty);
             }
         }
 

@@ -91,10 +91,8 @@ namespace Eto.GtkSharp.Forms
             get => isChecked;
             set
             {
-                if (isChecked == value)
-                    return;
-                isChecked = value;
-                ((CheckBox.ICallback)Callback).OnCheckedChanged(Widget, EventArgs.Empty);
+                if (Change(ref isChecked, value))
+                    ((CheckBox.ICallback)Callback).OnCheckedChanged(Widget, EventArgs.Empty);
             }
         }
 
@@ -117,9 +115,8 @@ namespace Eto.GtkSharp.Forms
             get => isChecked;
             set
             {
-                if (isChecked == value)
+                if (!Change(ref isChecked, value))
                     return;
-                isChecked = value;
                 if (value && group != null)
                 {
                     foreach (var other in group.ToArray())
@@ -153,10 +150,8 @@ namespace Eto.GtkSharp.Forms
             set
             {
                 value = Math.Max(minValue, Math.Min(maxValue, value));
-                if (this.value == value)
-                    return;
-                this.value = value;
-                ((NumericStepper.ICallback)Callback).OnValueChanged(Widget, EventArgs.Empty);
+                if (Change(ref this.value, value))
+                    ((NumericStepper.ICallback)Callback).OnValueChanged(Widget, EventArgs.Empty);
             }
         }
 

@@ -73,10 +73,8 @@ namespace Eto.GtkSharp.Forms
             get => selectedIndex;
             set
             {
-                if (selectedIndex == value)
-                    return;
-                selectedIndex = value;
-                ((TabControl.ICallback)Callback).OnSelectedIndexChanged(Widget, EventArgs.Empty);
+                if (Change(ref selectedIndex, value))
+                    ((TabControl.ICallback)Callback).OnSelectedIndexChanged(Widget, EventArgs.Empty);
             }
         }
 

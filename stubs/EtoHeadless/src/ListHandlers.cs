@@ -34,10 +34,8 @@ namespace Eto.GtkSharp.Forms
             get => selectedIndex;
             set
             {
-                if (selectedIndex == value)
-                    return;
-                selectedIndex = value;
-                ((ListControl.ICallback)Callback).OnSelectedIndexChanged(Widget, EventArgs.Empty);
+                if (Change(ref selectedIndex, value))
+                    ((ListControl.ICallback)Callback).OnSelectedIndexChanged(Widget, EventArgs.Empty);
             }
         }
 
@@ -89,10 +87,8 @@ namespace Eto.GtkSharp.Forms
         void SetText(string value)
         {
             value = value ?? string.Empty;
-            if (text == value)
-                return;
-            text = value;
-            ((ComboBox.ICallback)Callback).OnTextChanged(Widget, EventArgs.Empty);
+            if (Change(ref text, value))
+                ((ComboBox.ICallback)Callback).OnTextChanged(Widget, EventArgs.Empty);
         }
 
         public bool ReadOnly { get; set; }

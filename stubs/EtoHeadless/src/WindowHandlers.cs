@@ -70,10 +70,8 @@ namespace Eto.GtkSharp.Forms
             get => windowState;
             set
             {
-                if (windowState == value)
-                    return;
-                windowState = value;
-                WindowCallback.OnWindowStateChanged(Widget, EventArgs.Empty);
+                if (Change(ref windowState, value))
+                    WindowCallback.OnWindowStateChanged(Widget, EventArgs.Empty);
             }
         }
 
