@@ -56,6 +56,11 @@ namespace ChainStandIn
         public string UpdateVersion { get; set; }
 
         /// <summary>
+        /// Offers the update as a critical one (the answer's notify).
+        /// </summary>
+        public bool UpdateCritical { get; set; }
+
+        /// <summary>
         /// Where Start writes the certificate (PEM) of the front's authority; null writes none.
         /// </summary>
         public string CaFile { get; set; }

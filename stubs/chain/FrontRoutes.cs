@@ -34,7 +34,7 @@ namespace ChainStandIn
             {
                 update = options.UpdateVersion != null,
                 version = options.UpdateVersion ?? "0.0.0",
-                notify = false
+                notify = options.UpdateCritical
             }));
             front.AddRoute("pkt.cash", "/AIRDROP_API_ID/api/v1/airdropid/", Airdrop);
         }

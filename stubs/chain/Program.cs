@@ -11,7 +11,7 @@ namespace ChainStandIn
     {
         const string Usage = "usage: chain [--p2p-port N] [--electrum-port N] [--http-port N] (0 picks a free port)\n" +
             "             [--pay ADDRESS=AMOUNT]... [--blocks N] [--mine-interval SECONDS] [--mine-at-once]\n" +
-            "             [--update-version X] [--ca-file PATH] [--page-size N]";
+            "             [--update-version X] [--update-critical] [--ca-file PATH] [--page-size N]";
 
         static int Main(string[] args)
         {
@@ -30,6 +30,7 @@ namespace ChainStandIn
                         case "--mine-interval": server.MineInterval = double.Parse(value, CultureInfo.InvariantCulture); i++; break;
                         case "--mine-at-once": server.MineAtOnce = true; break;
                         case "--update-version": server.UpdateVersion = value ?? throw new FormatException(); i++; break;
+                        case "--update-critical": server.UpdateCritical = true; break;
                         case "--ca-file": server.CaFile = value ?? throw new FormatException(); i++; break;
                         case "--page-size": server.PageSize = int.Parse(value); i++; break;
                         case "--pay":

@@ -172,18 +172,23 @@ namespace SelnoTro.Tests
             server.UpdateVersion = "99.1.0";
             try
             {
+                foreach (bool critical in new[] { false, true })
+                {
+                    server.UpdateCritical = critical;
 #pragma warning disable SYSLIB0014
-                var request = WebRequest.CreateHttp("https://www.pkt.world/wallet/update.json?v=1.0.0.0&f=etoforms&p=gtk&o=Unix");
+                    var request = WebRequest.CreateHttp("https://www.pkt.world/wallet/update.json?v=1.0.0.0&f=etoforms&p=gtk&o=Unix");
 #pragma warning restore SYSLIB0014
-                using var response = await request.GetResponseAsync();
-                var data = (await JsonDocument.ParseAsync(response.GetResponseStream())).RootElement;
-                Assert.True(data.GetProperty("update").GetBoolean());
-                Assert.Equal("99.1.0", data.GetProperty("version").GetString());
-                Assert.False(data.GetProperty("notify").GetBoolean());
+                    using var response = await request.GetResponseAsync();
+                    var data = (await JsonDocument.ParseAsync(response.GetResponseStream())).RootElement;
+                    Assert.True(data.GetProperty("update").GetBoolean());
+                    Assert.Equal("99.1.0", data.GetProperty("version").GetString());
+                    Assert.Equal(critical, data.GetProperty("notify").GetBoolean());
+                }
             }
             finally
             {
                 server.UpdateVersion = null;
+                server.UpdateCritical = false;
             }
         }
 
