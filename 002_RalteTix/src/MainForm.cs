@@ -308,8 +308,19 @@ namespace RalteTix
 				if (!lvwTransactions.Enabled)
 					return;
 				lvwTransactions.Enabled = false;
-				// Only the 50 most recent transactions are shown.
-				var tx = await walletd.GetTransactions(0, 50);
+				// Only the 50 most recent transactions are shown. A backend error is logged and
+				// leaves the previous rows on screen.
+				IEnumerable<SelnoTro.Transaction> tx;
+				try
+				{
+					tx = await walletd.GetTransactions(0, 50);
+				}
+				catch (Exception ex)
+				{
+					Console.Error.WriteLine(ex);
+					lvwTransactions.Enabled = true;
+					return;
+				}
 				var transactions = new List<TransactionGridItem>();
 				foreach (var x in tx)
 				{
@@ -731,9 +742,10 @@ namespace RalteTix
 
 		private async void copyWalletDebugStatusToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			string debugInfo = await walletd.GetDebugInfo();
+			string debugInfo;
 			try
 			{
+				debugInfo = await walletd.GetDebugInfo();
 				PlatformServices.SetClipboardText(debugInfo);
 			}
 			catch (Exception ex)
@@ -975,6 +987,7 @@ namespace RalteTix
 			catch (Exception ex)
 			{
 				tslMining.Text = "Failed to start miner: " + ex.Message;
+				startStopMinerToolStripMenuItem.Text = "Start";
 				// Releasing the lock on failure lets another instance auto-start later.
 				minerAutoStartLock?.Dispose();
 				minerAutoStartLock = null;

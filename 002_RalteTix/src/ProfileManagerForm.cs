@@ -181,7 +181,7 @@ namespace RalteTix
                                 existing.Unlock();
                         }
                     }
-                    catch (UnauthorizedAccessException)
+                    catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.IO.IOException)
                     {
                         MessageBox.Show(this, "The current default profile could not be locked. Make sure that all other instances of the Pkt.world wallet are closed.", Title, MessageBoxButtons.OK, MessageBoxType.Error);
                         // Returning here leaves profiles already cleared as non-default and this

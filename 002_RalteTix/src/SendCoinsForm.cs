@@ -49,7 +49,17 @@ namespace RalteTix
         {
             // Source grid stays disabled until balances arrive, so ticks cannot be made against an
             // empty list.
-            var addresses = await walletd.GetAddressBalances(1, false);
+            AddressBalance[] addresses;
+            try
+            {
+                addresses = await walletd.GetAddressBalances(1, false);
+            }
+            catch (Exception ex)
+            {
+                if (!IsDisposed)
+                    MessageBox.Show(this, "Failed to load the address balances: " + ex.Message + ".", this.Title, MessageBoxButtons.OK, MessageBoxType.Warning, MessageBoxDefaultButton.Yes);
+                return;
+            }
             var items = new List<AddressGridItem>();
             foreach (var addr in addresses)
             {

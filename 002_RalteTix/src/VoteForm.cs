@@ -46,7 +46,17 @@ namespace RalteTix
             // The method is rerun after a failed vote, when the dialog may already be gone.
             if (IsDisposed) return;
             lvwSourceAddresses.Enabled = false;
-            var addresses = await walletd.GetAddressVotes();
+            AddressVote[] addresses;
+            try
+            {
+                addresses = await walletd.GetAddressVotes();
+            }
+            catch (Exception ex)
+            {
+                if (!IsDisposed)
+                    MessageBox.Show(this, "Failed to load the address balances: " + ex.Message + ".", this.Title, MessageBoxButtons.OK, MessageBoxType.Warning, MessageBoxDefaultButton.Yes);
+                return;
+            }
             var items = new List<AddressGridItem>();
             foreach (var addr in addresses)
             {

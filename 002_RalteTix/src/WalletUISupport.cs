@@ -215,12 +215,14 @@ namespace RalteTix
         public async Task<IWalletUnlock> UnlockWallet(IWalletBackend wallet)
         {
             // The form is not disposed here when unlocking succeeds, because WalletUnlock keeps it
-            // for Renew; it is disposed only in WalletUnlock.DisposeAsync.
+            // for Renew; it is disposed in WalletUnlock.DisposeAsync, or here when unlocking is
+            // cancelled.
             var unlockform = new UnlockWalletForm(wallet);
             var retval = await unlockform.ShowModalAsync(parentForm);
 
             if (retval != DialogResult.Ok)
             {
+                unlockform.Dispose();
                 return null;
             }
 

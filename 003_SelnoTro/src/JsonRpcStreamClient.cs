@@ -153,7 +153,7 @@ namespace SelnoTro
 				var result = await resultCompletionSource.Task;
 
 				var root = result.RootElement;
-				if (root.TryGetProperty("error", out JsonElement error))
+				if (root.TryGetProperty("error", out JsonElement error) && error.ValueKind != JsonValueKind.Null)
 				{
 					throw new JsonRpcException(method, error);
 				}

@@ -22,7 +22,7 @@ namespace SelnoTro
 
 		public async Task Unlock(string passphrase, int timeout)
 		{
-			await Call("walletpassphrase", passphrase, 30);
+			await Call("walletpassphrase", passphrase, timeout);
 		}
 
 		public async Task Lock()
@@ -159,7 +159,7 @@ namespace SelnoTro
 
 			JsonElement walletStats;
 			if (!info.TryGetProperty("WalletStats", out walletStats))
-				walletStats = new JsonElement();
+				walletStats = JsonDocument.Parse("{}").RootElement;
 
 			uint syncCurrentBlock;
 			if (!walletStats.TryGetProperty("SyncCurrentBlock", out val) || !val.TryGetUInt32(out syncCurrentBlock))

@@ -3,7 +3,8 @@
 // the wallet's seed, coins come from --give, blocks from --mine, and sends and votes stay pending
 // until the next mined block. Without --listen it answers line-delimited JSON-RPC on standard
 // input and output; with --listen 127.0.0.1:PORT --user U --pass P it serves the same methods as
-// JSON-RPC over HTTP with basic auth.
+// JSON-RPC over HTTP with basic auth. Each reply carries both "result" and "error", the one not
+// in use null.
 //
 //   pktwallet [--datadir DIR] [--wallet NAME] [--connect URL]        serve on stdin/stdout
 //   pktwallet ... --listen 127.0.0.1:PORT --user U --pass P          serve over HTTP
@@ -357,13 +358,13 @@ namespace PktwalletStub
                     var @params = root.TryGetProperty("params", out var p) && p.ValueKind == JsonValueKind.Array ? p.EnumerateArray().ToArray() : new JsonElement[0];
                     var result = Call(method.GetString(), @params);
                     Save();
-                    return new JsonObject { ["id"] = id, ["result"] = result }.ToJsonString();
+                    return new JsonObject { ["id"] = id, ["result"] = result, ["error"] = null }.ToJsonString();
                 }
             }
             catch (Exception e)
             {
                 int code = e is RpcError rpc ? rpc.Code : e is JsonException ? -32700 : -32602;
-                return new JsonObject { ["id"] = id, ["error"] = new JsonObject { ["code"] = code, ["message"] = e.Message } }.ToJsonString();
+                return new JsonObject { ["id"] = id, ["result"] = null, ["error"] = new JsonObject { ["code"] = code, ["message"] = e.Message } }.ToJsonString();
             }
         }
 

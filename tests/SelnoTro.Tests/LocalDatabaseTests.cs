@@ -87,6 +87,8 @@ namespace SelnoTro.Tests
             var paid = Mine(0, Pay(new OutPoint(uint256.One, 0), 1 << 29, mine));
             Assert.Equal(1.5m, Balance(1).Total);
             Assert.Equal(0m, Balance(1).Spendable);
+            // hiding addresses without coins keeps this one, with its unspendable coins
+            Assert.Equal(1.5m, wallet.GetAddressBalances(1, false).Result.Single().Total);
             Assert.Equal(new long[] { 1 << 29 }, Spendable());
             Mine(0);
             Assert.Equal(0.5m, Balance(1).Spendable);
@@ -137,6 +139,24 @@ namespace SelnoTro.Tests
             Assert.Equal(2, wallet.database.GetTipHeight());
             Assert.Equal(1m, Balance(1).Spendable);
             Assert.DoesNotContain(wallet.GetTransactions(0, 10).Result, x => x.TransactionID == spend.Transactions[1].GetHash().ToString());
+        }
+
+        [Fact]
+        public void SideChainHeaderOnAnOlderParentReplacesTheHeadersFromItsHeight()
+        {
+            var side = new SideChain(Net, wallet.database);
+            BlockHeader Header(uint256 parent, uint nonce)
+            {
+                var header = Net.Consensus.ConsensusFactory.CreateBlockHeader();
+                header.HashPrevBlock = parent;
+                header.Nonce = nonce;
+                Assert.True(side.SetTip(header));
+                return header;
+            }
+            var first = Header(Net.GenesisHash, 1);
+            Header(Header(first.GetHash(), 2).GetHash(), 3);
+            var other = Header(first.GetHash(), 4);
+            Assert.Equal((2, other.GetHash()), (side.Height, side.GetHash(2)));
         }
     }
 }

@@ -65,6 +65,42 @@ namespace SelnoTro.Tests
             }
         }
 
+        /// <summary>
+        /// Announcements still in the pipe when the child-process miner pauses are dropped, and
+        /// the next start delivers again.
+        /// </summary>
+        [Fact]
+        public void SeparateProcessMinerDeliversAgainAfterAPause()
+        {
+            string directory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = AppContext.BaseDirectory;
+            int found = 0;
+            using var gate = new ManualResetEventSlim();
+            using var miner = new WSLAnnMiner(4, 1, false, "walletannminer.exe");
+            miner.AnnFound += ann =>
+            {
+                Interlocked.Increment(ref found);
+                gate.Wait();
+            };
+            try
+            {
+                miner.Start(7, new byte[32], Easy, null, 0, 0, null);
+                WaitFor(() => found == 1);
+                Thread.Sleep(1000);
+                miner.Stop();
+                gate.Set();
+                Thread.Sleep(500);
+                int paused = found;
+                miner.Start(8, new byte[32], Easy, null, 0, 0, null);
+                WaitFor(() => found > paused + 2);
+            }
+            finally
+            {
+                gate.Set();
+                Environment.CurrentDirectory = directory;
+            }
+        }
+
         static byte[] Ann(uint parentHeight, uint target)
         {
             var ann = new byte[1024];

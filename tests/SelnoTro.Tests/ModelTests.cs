@@ -55,12 +55,14 @@ namespace SelnoTro.Tests
         public async Task NewSeedWithPassphraseNeedsThatPassphrase()
         {
             var profile = new WalletProfile();
-            await NativeWalletBase.InitializeKeys(profile, "correct horse");
+            await NativeWalletBase.InitializeKeys(profile, "correct hörse");
             using (var wallet = await OpenExplorer(profile))
             {
                 var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => wallet.Unlock("wrong", 60));
                 Assert.Equal("Incorrect passphrase", refused.Message);
-                await wallet.Unlock("correct horse", 60);
+                // a passphrase that differs only in a non-ASCII character is another passphrase
+                await Assert.ThrowsAsync<InvalidOperationException>(() => wallet.Unlock("correct hærse", 60));
+                await wallet.Unlock("correct hörse", 60);
                 await AssertOwnsNewAddress(wallet, false);
             }
         }
@@ -149,16 +151,19 @@ namespace SelnoTro.Tests
             Assert.Equal(address, fromCsv.Item1);
             Assert.Equal(key.GetWif(Net).ToString(), fromCsv.Item2);
 
-            // An unencrypted standard segwit wallet: its receiving address comes with its label
+            // An unencrypted standard segwit wallet: its receiving address comes with its label; an
+            // address that is not the key at its place is skipped, and the next one still found
             var xprv = new ExtKey();
             var receiving = xprv.Derive(0).Derive(0).GetPublicKey().GetAddress(ScriptPubKeyType.Segwit, Net).ToString();
+            var third = xprv.Derive(0).Derive(2).GetPublicKey().GetAddress(ScriptPubKeyType.Segwit, Net).ToString();
             string wallet = Path.Combine(dir, "default_wallet");
             File.WriteAllText(wallet, "{\"wallet_type\":\"standard\",\"seed_type\":\"segwit\",\"seed_version\":41,\"use_encryption\":false," +
                 "\"keystore\":{\"type\":\"bip32\",\"derivation\":\"m/0'\",\"seed_type\":\"segwit\",\"seed\":\"words\"," +
                 "\"xprv\":\"" + xprv.ToString(Net) + "\",\"xpub\":\"" + xprv.Neuter().ToString(Net) + "\"}," +
-                "\"addresses\":{\"receiving\":[\"" + receiving + "\"],\"change\":[]},\"labels\":{\"" + receiving + "\":\"Mining\"}}");
-            var fromWallet = ElectrumImporter.GetAddressKeysFromDump2(wallet).Single();
-            Assert.Equal(receiving, fromWallet.Item1);
+                "\"addresses\":{\"receiving\":[\"" + receiving + "\",\"" + address + "\",\"" + third + "\"],\"change\":[]},\"labels\":{\"" + receiving + "\":\"Mining\"}}");
+            var fromWallets = ElectrumImporter.GetAddressKeysFromDump2(wallet).ToList();
+            Assert.Equal(new[] { receiving, third }, fromWallets.Select(x => x.Item1));
+            var fromWallet = fromWallets[0];
             Assert.Equal(xprv.Derive(0).Derive(0).PrivateKey.GetWif(Net).ToString(), fromWallet.Item2);
             Assert.Equal("Mining", fromWallet.Item3);
 

@@ -227,6 +227,11 @@ namespace SelnoTro.Tests
                     await wallet.SetVote(addresses[1], imported, true);
                     await wallet.Lock();
 
+                    // An unlock lasts as long as asked
+                    await wallet.Unlock("pw", 1);
+                    await Task.Delay(1500);
+                    await Assert.ThrowsAnyAsync<InvalidOperationException>(() => wallet.GetPrivateKey(addresses[0]));
+
                     // The send is pending: 3 PKT at the imported address, the change less the fee at the sender
                     balances = await wallet.GetAddressBalances(1, false);
                     Assert.Equal(new[] { (addresses[0], 8.9999m, 0m), (addresses[1], 4.9999m, 0m), (imported, 3m, 0m) }, balances.Select(x => (x.Address, x.Total, x.Spendable)));
@@ -256,6 +261,19 @@ namespace SelnoTro.Tests
                 server?.WaitForExit();
                 server?.Dispose();
             }
+        }
+
+        class InfoReply : PktWalletBackendBase
+        {
+            public override Task<JsonElement> Call(string method, params object[] @params) =>
+                Task.FromResult(JsonDocument.Parse("{\"CurrentHeight\":7,\"BackendHeight\":7}").RootElement);
+        }
+
+        [Fact]
+        public async Task NetworkInfoWithoutWalletStatsReadsThemAsZero()
+        {
+            var info = await new InfoReply().GetNetworkInfo();
+            Assert.Equal((7u, 0u, 0u, false), (info.CurrentHeight, info.BirthdayBlock, info.MaintenanceLastVisitedBlock, info.MaintenanceInProgress));
         }
 
         [Fact]

@@ -320,7 +320,7 @@ namespace SelnoTro.Miner
 				using (var doc = JsonDocument.Parse(response)) {
 					JsonElement result;
 					if (!doc.RootElement.TryGetProperty("result", out result)) {
-						OnAnnUploadResult(new AnnUploadResultEventArgs("Upload failed: " + response,
+						OnAnnUploadResult(new AnnUploadResultEventArgs("Upload failed: " + Encoding.UTF8.GetString (response),
 							0, (uint)data.Length / 1024));
 						return;
 					}
@@ -501,7 +501,7 @@ namespace SelnoTro.Miner
 			stop = true;
 			lock (waiter) Monitor.PulseAll (waiter);
 			// Waits at most 5 seconds, so a poller blocked in a download may still be running
-			// after this returns.
+			// after this returns; it ends at its next check once Start has made a new poller.
 			if (poller != null && poller.IsAlive) poller.Join (5000);
 		}
 
@@ -673,16 +673,16 @@ namespace SelnoTro.Miner
 					Console.Error.WriteLine (e.Message);
 				}
 				lock (waiter) {
-					if (stop) break;
+					if (stop || poller != Thread.CurrentThread) break;
 					Monitor.Wait (waiter, (int)(1000 * 10));
-					if(stop) break;
+					if(stop || poller != Thread.CurrentThread) break;
 				}
 			}
 
 			miner.Dispose ();
 			batchBuilder.FlushBatch();
 			batchBuilder.Dispose ();
-			Running = false;
+			if (poller == Thread.CurrentThread) Running = false;
 		}
 
 		/// <summary>
@@ -781,9 +781,11 @@ namespace SelnoTro.Miner
 
 		private void OnBatchUploaded(object sender, AnnUploadResultEventArgs e)
 		{
-			AnnsAccepted += e.Accepted;
-			AnnsRejected += e.Rejected;
-			AnnsDropped += e.Dropped;
+			lock (waiter) {
+				AnnsAccepted += e.Accepted;
+				AnnsRejected += e.Rejected;
+				AnnsDropped += e.Dropped;
+			}
 		}
 
 		private static int targetToWork(uint target)

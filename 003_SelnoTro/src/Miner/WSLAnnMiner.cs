@@ -13,6 +13,7 @@ namespace SelnoTro.Miner
 	class WSLAnnMiner : IDisposable, IAnnMiner
 	{
 		private Process minerProcess;
+		private bool disposed;
 
 		public bool Running { get; private set; }
 
@@ -45,6 +46,7 @@ namespace SelnoTro.Miner
 
 		public void Dispose ()
 		{
+			disposed = true;
 			minerProcess.StandardInput.Dispose ();
 			minerProcess.Dispose ();
 			Running = false;
@@ -86,9 +88,9 @@ namespace SelnoTro.Miner
 
 		private void annReadCallback(IAsyncResult ar)
 		{
-			// While Running is false the read chain stops for good; a later Start does not begin
-			// it again.
-			if (!Running) return;
+			// The read chain goes on while the miner is paused, so a later Start delivers again;
+			// it stops for good once the miner is disposed.
+			if (disposed) return;
 
 			object[] x = (object[])ar.AsyncState;
 			byte[] buf = (byte[])x[0];
@@ -109,7 +111,8 @@ namespace SelnoTro.Miner
 			// are in. The same buffer is reused, so subscribers must copy it before it is
 			// overwritten.
 			if (pos == 1024) {
-				AnnFound?.Invoke (buf);
+				// Announcements that arrive while paused are dropped.
+				if (Running) AnnFound?.Invoke (buf);
 				pos = 0;
 			}
 			minerProcess.StandardOutput.BaseStream.BeginRead (buf, pos, buf.Length - pos, annReadCallback,

@@ -171,12 +171,13 @@ namespace SelnoTro.UISupport
             foreach (var proc in pktwallets)
             {
                 // A process can exit or refuse to be killed between the check and Kill; such
-                // failures are ignored and the caller still retries.
+                // failures are ignored and the caller still retries once the killed ones have exited.
                 try
                 {
                     if (!proc.HasExited)
                     {
                         proc.Kill();
+                        proc.WaitForExit();
                     }
                 }
                 catch

@@ -132,13 +132,12 @@ namespace SelnoTro.WalletBackend
             int index = 0;
             foreach (var addr in addresses)
             {
-                var extended = extKey.Derive(index, false);
+                var extended = extKey.Derive(index++, false);
                 var calculated = extended.GetPublicKey().GetAddress(ScriptPubKeyType.Segwit, Network);
                 var imported = addr.GetString();
                 if (imported != calculated.ToString())
                     continue;
                 yield return new Tuple<string, Key, string?>(addr.GetString(), extended.PrivateKey, labels.TryGetProperty(imported, out var label) ? label.ToString() : null);
-                index++;
             }
         }
 

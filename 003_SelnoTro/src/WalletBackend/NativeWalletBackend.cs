@@ -84,7 +84,7 @@ namespace SelnoTro.WalletBackend
 			foreach (var tryEndpoint in tryEndpoints)
 			{
 				Console.WriteLine("Attempting to connect to {0}", tryEndpoint);
-				CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(shutdownToken.Token);
+				using CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(shutdownToken.Token);
 				// Each endpoint gets 30 seconds to connect and is also cancelled on shutdown.
 				cancel.CancelAfter(30000);
 				connectionParameters.ConnectCancellation = cancel.Token;
@@ -141,6 +141,9 @@ namespace SelnoTro.WalletBackend
 			try
 			{
 				await Task.Run(() => MonitorResync());
+				// The peer went away without an error; it is dropped as after one.
+				this.peer.Dispose();
+				this.peer = null;
 			}
 			catch (InvalidOperationException ex)
 			{
@@ -444,7 +447,7 @@ namespace SelnoTro.WalletBackend
 		{
 			await peer.SendMessageAsync(tx.CreatePayload());
 			var txhash = tx.GetHash();
-			var cancellation = CancellationTokenSource.CreateLinkedTokenSource(shutdownToken.Token);
+			using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(shutdownToken.Token);
 			cancellation.CancelAfter(5000);
 			try
 			{

@@ -100,7 +100,7 @@ namespace SelnoTro.WalletBackend
                     seedbytes[0] = 0x01;
 
                     // hash passphrase
-                    Argon2 argon2 = new Argon2id(Encoding.ASCII.GetBytes(passphrase));
+                    Argon2 argon2 = new Argon2id(Encoding.UTF8.GetBytes(passphrase));
                     // The salt and Argon2id settings must match UnlockKey exactly, or the same
                     // phrase and passphrase would give a different seed. MemorySize is counted in
                     // KiB, so 262144 is 256 MiB for each run.
@@ -259,7 +259,7 @@ namespace SelnoTro.WalletBackend
             if ((seedbytes[0] & 0b1) != 0)
             {
                 // hash passphrase
-                Argon2 argon2 = new Argon2id(Encoding.ASCII.GetBytes(passphrase));
+                Argon2 argon2 = new Argon2id(Encoding.UTF8.GetBytes(passphrase));
                 argon2.Salt = Encoding.ASCII.GetBytes("pktwallet seed 0");
                 argon2.Iterations = 32;
                 argon2.MemorySize = 262144;
@@ -286,8 +286,7 @@ namespace SelnoTro.WalletBackend
         /// <summary>
         /// If a public key is already stored, it must match the one derived from the seed, or the
         /// unlock is refused. If none is stored, the derived one is saved into the profile. The
-        /// legacy key is not checked and is always derived at m/44'/0'/0', even when
-        /// extKeyPathLegacy is m/0'.
+        /// legacy key is not checked; a missing one is derived at extKeyPathLegacy.
         /// </summary>
         void UnlockInternal(ExtKey ekey)
         {
@@ -308,7 +307,7 @@ namespace SelnoTro.WalletBackend
             {
                 if (this.extPubKeyLegacy == null)
                 {
-                    this.extPubKeyLegacy = ekey.Derive(new KeyPath(string.Format("m/{0}'/{1}'/{2}'", 44, 0, 0))).Neuter();
+                    this.extPubKeyLegacy = ekey.Derive(new KeyPath(extKeyPathLegacy)).Neuter();
                     Profile.PublicKeyLegacy = extPubKeyLegacy.GetWif(PktMainNet).ToWif();
                 }
             }
@@ -476,7 +475,7 @@ namespace SelnoTro.WalletBackend
 
         protected ISecret GetPrivateKeyForAddress(string address)
         {
-            var mem = Profile.Addresses.Find(x => x.Address == address);
+            var mem = Profile.Addresses?.Find(x => x.Address == address);
             if (mem != null)
             {
                 if (mem.EncryptedKey != null)

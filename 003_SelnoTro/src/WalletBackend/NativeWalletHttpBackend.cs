@@ -34,11 +34,11 @@ namespace SelnoTro.WalletBackend
 			{
 				await Task.Run(MonitorResync);
 			}
-			catch (AggregateException ex)
+			catch (Exception ex)
 			{
 				IsConnected = false;
 
-				ex.Handle((ex2) => (ex2 is InvalidOperationException || ex2 is OperationCanceledException) && shutdownToken.IsCancellationRequested);
+				new AggregateException(ex).Handle((ex2) => (ex2 is InvalidOperationException || ex2 is OperationCanceledException) && shutdownToken.IsCancellationRequested);
 			}
 		}
 
@@ -328,6 +328,7 @@ namespace SelnoTro.WalletBackend
                 {
 					// This gets returned when we requested past the range.
 					// Assume nothing is out there attached to this yet.
+					httpWebResponse.Dispose();
 					return null;
 				}
 
@@ -744,7 +745,7 @@ namespace SelnoTro.WalletBackend
 
 			height -= baseHeight + 1;
 
-            for (int i = hashes.Count - 1; i > height; i--)
+            for (int i = hashes.Count - 1; i >= height; i--)
             {
 				// Remove anything later
 				heights.Remove(hashes[i]);

@@ -49,7 +49,10 @@ namespace SelnoTro.WalletBackend
 			if (magic == 0 && (db_empty || has_tables))
 				ExecuteScript("CreateTables");
 			else if (magic != 0x504B5457)
+			{
+				db.Dispose();
 				throw new InvalidDataException("This does not look like a Pkt.world Wallet database");
+			}
 
 			// PERSIST keeps the journal file between transactions. Dispose switches back to DELETE
 			// so the file is removed on close.
@@ -437,6 +440,7 @@ namespace SelnoTro.WalletBackend
 				long? txout_tx_del;
 				using (var command = db.CreateCommand())
 				{
+					command.Transaction = transaction;
 					command.CommandText = "SELECT address, in_tx FROM coins WHERE out_tx = (SELECT id FROM transactions WHERE hash = $txout) AND out_idx = $outn";
 					command.Parameters.AddWithValue("$txout", txout.ToBytes(true));
 					command.Parameters.AddWithValue("$outn", n);
@@ -633,9 +637,9 @@ namespace SelnoTro.WalletBackend
 							int count = r.IsDBNull(2) ? 0 : r.GetInt32(2);
 							int spendable = r.IsDBNull(3) ? 0 : r.GetInt32(3);
 
-							// When showzerobalance is false, only spendable groups are kept. An
-							// address with only unconfirmed coins is then left out completely.
-							if (showzerobalance || spendable != 0)
+							// When showzerobalance is false, only groups holding coins are kept. An
+							// address without coins is then left out completely.
+							if (showzerobalance || value != 0)
 							{
 								// Stored values are in units of 1/1073741824 (2^30) of a coin. For
 								// example, 2147483648 units shows as 2.
