@@ -77,6 +77,11 @@ namespace ChainStandIn
         /// </summary>
         public ConcurrentDictionary<string, long> PoolAccepted { get; } = new ConcurrentDictionary<string, long>();
 
+        /// <summary>
+        /// How long the pool takes to answer a poll for work, as a slow pool would.
+        /// </summary>
+        public TimeSpan PoolDelay { get; set; }
+
         public int Height => chain.Height;
 
         public void Start()
@@ -100,7 +105,7 @@ namespace ChainStandIn
             front = new HttpFront(authority, HttpPort);
             HttpPort = front.Port;
             new FrontRoutes(chain, this, front);
-            new PoolRoutes(chain, front, PoolAccepted);
+            new PoolRoutes(chain, this, front);
 
             if (MineInterval > 0)
                 mineTimer = new Timer(_ =>

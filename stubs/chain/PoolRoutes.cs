@@ -3,10 +3,10 @@
 // which counts the announcements of each posted batch and credits the accepted ones to the address
 // they pay, as a pool would (no proof of work checked).
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Cryptography;
+using System.Threading;
 
 namespace ChainStandIn
 {
@@ -17,14 +17,14 @@ namespace ChainStandIn
         static readonly uint[] AllowedTargets = { 0x2000ffff, 0x2001ffff, 0x2003ffff };
 
         readonly ChainState chain;
-        readonly ConcurrentDictionary<string, long> credited;
+        readonly ChainServer server;
         readonly HashSet<string> seen = new HashSet<string>();
         int seenHeight = -1;
 
-        public PoolRoutes(ChainState chain, HttpFront front, ConcurrentDictionary<string, long> credited)
+        public PoolRoutes(ChainState chain, ChainServer server, HttpFront front)
         {
             this.chain = chain;
-            this.credited = credited;
+            this.server = server;
             front.AddRoute("www.pkt.world", "/wallet/miner.json", Work);
             front.AddRoute("www.pkt.world", "/wallet/ann/", Upload);
         }
@@ -35,6 +35,7 @@ namespace ChainStandIn
         /// </summary>
         FrontResponse Work(FrontRequest request)
         {
+            Thread.Sleep(server.PoolDelay);
             int height = chain.Height;
             return FrontResponse.Json(new
             {
@@ -76,7 +77,7 @@ namespace ChainStandIn
                         accepted++;
                 }
             }
-            credited.AddOrUpdate(payto, accepted, (_, n) => n + accepted);
+            server.PoolAccepted.AddOrUpdate(payto, accepted, (_, n) => n + accepted);
             return FrontResponse.Json(new
             {
                 result = new { accepted, dup, inval, badHash = 0, runt = request.Body.Length % 1024 == 0 ? 0 : 1, internalErr = 0 }

@@ -101,6 +101,31 @@ namespace SelnoTro.Tests
             }
         }
 
+        /// <summary>
+        /// A start while the poller still waits on a slow pool (past Stop's 5 seconds) ends that
+        /// poller once its answer comes, and the new one keeps the miner running.
+        /// </summary>
+        [Fact]
+        public void StartWhileThePollerWaitsOnASlowPoolEndsThatPoller()
+        {
+            var miner = new PoolMiner();
+            server.PoolDelay = TimeSpan.FromSeconds(7);
+            try
+            {
+                miner.Start(ChainFixture.Address(1, false), 1, 0);
+                var first = (Thread)typeof(PoolMiner).GetField("poller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(miner);
+                miner.Start(ChainFixture.Address(1, false), 1, 0);
+                Assert.True(first.IsAlive);
+                WaitFor(() => !first.IsAlive);
+                Assert.True(miner.Running);
+            }
+            finally
+            {
+                server.PoolDelay = TimeSpan.Zero;
+                miner.Stop();
+            }
+        }
+
         static byte[] Ann(uint parentHeight, uint target)
         {
             var ann = new byte[1024];
