@@ -1,10 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using SelnoTro.WalletBackend;
 using Xunit;
 
 namespace SelnoTro.Tests
@@ -17,16 +17,27 @@ namespace SelnoTro.Tests
         [Fact]
         public void ABackendThatStopsAnsweringShowsErrorsAndAHeldDefaultProfileIsReported()
         {
-            string wallet = Guid.NewGuid().ToString("N");
-            Assert.NotNull(PktWalletBackend.Create(wallet, "pw", "").Result);
+            // a wallet of the pktwallet stand-in, in a folder of this test's own
+            string data = Path.Combine(TestHome.Path, "ui-pktwallet-" + Guid.NewGuid().ToString("N"));
+            Process Pktwallet(params string[] args)
+            {
+                var info = new ProcessStartInfo(PktWalletBackend.ExecutablePath) { RedirectStandardInput = true, RedirectStandardOutput = true };
+                foreach (var arg in new[] { "--datadir", data }.Concat(args))
+                    info.ArgumentList.Add(arg);
+                return Process.Start(info);
+            }
+            using (var create = Pktwallet("--create"))
+            {
+                create.StandardInput.Write("pw\n\n");
+                create.StandardInput.Close();
+                create.WaitForExit();
+                Assert.Equal(0, create.ExitCode);
+            }
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var info = new ProcessStartInfo(PktWalletBackend.ExecutablePath) { RedirectStandardOutput = true };
-            foreach (var arg in new[] { "--datadir", Path.GetDirectoryName(Path.GetDirectoryName(PktWalletBackend.GetDatabasePath(null))), "--wallet", wallet, "--listen", "127.0.0.1:" + port, "--user", "u", "--pass", "p" })
-                info.ArgumentList.Add(arg);
-            using var server = Process.Start(info);
+            using var server = Pktwallet("--listen", "127.0.0.1:" + port, "--user", "u", "--pass", "p");
             try
             {
                 Assert.StartsWith("pktwallet listening", server.StandardOutput.ReadLine());
