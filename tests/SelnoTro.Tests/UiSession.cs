@@ -30,11 +30,10 @@ namespace SelnoTro.Tests
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "RalteTix.sln")))
                 root = Path.GetDirectoryName(root);
-            string folder = start == "RalteTixGtk" ? "RalteTixGtk" : "001_RalteTixXamMac";
             string bin = Path.GetRelativePath(Path.Combine(root, "tests", "SelnoTro.Tests"), AppContext.BaseDirectory);
-            var info = new ProcessStartInfo(Path.Combine(root, folder, bin, start))
+            var info = new ProcessStartInfo(Path.Combine(root, start, bin, start))
             {
-                WorkingDirectory = workingDirectory ?? Path.Combine(root, folder, bin),
+                WorkingDirectory = workingDirectory ?? Path.Combine(root, start, bin),
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
