@@ -824,7 +824,7 @@ namespace RalteTix
 					return;
 				fn = dlg.FileName;
 			}
-			var keys = ElectrumImporter.GetAddressKeysFromDump2(fn).ToArray();
+			var keys = ElectrumImporter.GetAddressWifKeysFromDump(fn).ToArray();
 			if (keys.Length == 0)
 			{
 				MessageBox.Show(this, "No items were found. Select either a csv or json key export from an Electrum wallet or an Electrum wallet file without a password. Only standard segwit wallets are supported.", Title, MessageBoxButtons.OK, MessageBoxType.Error);

@@ -147,7 +147,7 @@ namespace SelnoTro.Tests
 
             string csv = Path.Combine(dir, "export.csv");
             File.WriteAllText(csv, "address,private_key\n" + address + ",p2wpkh:" + key.GetWif(Net) + "\n");
-            var fromCsv = ElectrumImporter.GetAddressKeysFromDump2(csv).Single();
+            var fromCsv = ElectrumImporter.GetAddressWifKeysFromDump(csv).Single();
             Assert.Equal(address, fromCsv.Item1);
             Assert.Equal(key.GetWif(Net).ToString(), fromCsv.Item2);
 
@@ -161,7 +161,7 @@ namespace SelnoTro.Tests
                 "\"keystore\":{\"type\":\"bip32\",\"derivation\":\"m/0'\",\"seed_type\":\"segwit\",\"seed\":\"words\"," +
                 "\"xprv\":\"" + xprv.ToString(Net) + "\",\"xpub\":\"" + xprv.Neuter().ToString(Net) + "\"}," +
                 "\"addresses\":{\"receiving\":[\"" + receiving + "\",\"" + address + "\",\"" + third + "\"],\"change\":[]},\"labels\":{\"" + receiving + "\":\"Mining\"}}");
-            var fromWallets = ElectrumImporter.GetAddressKeysFromDump2(wallet).ToList();
+            var fromWallets = ElectrumImporter.GetAddressWifKeysFromDump(wallet).ToList();
             Assert.Equal(new[] { receiving, third }, fromWallets.Select(x => x.Item1));
             var fromWallet = fromWallets[0];
             Assert.Equal(xprv.Derive(0).Derive(0).PrivateKey.GetWif(Net).ToString(), fromWallet.Item2);
@@ -170,7 +170,7 @@ namespace SelnoTro.Tests
             // An encrypted wallet file is base64 of "BIE1" and the cipher text: it yields nothing
             string encrypted = Path.Combine(dir, "encrypted_wallet");
             File.WriteAllText(encrypted, Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("BIE1").Concat(new byte[48]).ToArray()));
-            Assert.Empty(ElectrumImporter.GetAddressKeysFromDump2(encrypted));
+            Assert.Empty(ElectrumImporter.GetAddressWifKeysFromDump(encrypted));
         }
     }
 }

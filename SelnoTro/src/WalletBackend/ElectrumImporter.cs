@@ -240,7 +240,7 @@ namespace SelnoTro.WalletBackend
             }
         }
 
-        public static IEnumerable<Tuple<string, string, string?>> GetAddressKeysFromDump2(string path)
+        public static IEnumerable<Tuple<string, string, string?>> GetAddressWifKeysFromDump(string path)
         {
             return GetAddressKeysFromDump(path).Select(x => new Tuple<string, string, string?>(x.Item1, x.Item2.ToString(Network), x.Item3));
         }
