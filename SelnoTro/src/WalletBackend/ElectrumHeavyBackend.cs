@@ -19,8 +19,6 @@ namespace SelnoTro.WalletBackend
     /// A heavy wallet (that keeps a database) using Electrum-style backend
     internal class ElectrumHeavyBackend : INativeSyncPeer, IDisposable
     {
-        const SslProtocols Tls13 = (SslProtocols)12288;
-
         TcpClient client;
         LocalDatabaseWalletBackendBase wallet;
         JsonRpcStreamClient rpc;
@@ -112,7 +110,7 @@ namespace SelnoTro.WalletBackend
             if (ssl)
             {
                 var secure = new SslStream(stream, false, TlsCertificateValidationCallback);
-                await secure.AuthenticateAsClientAsync(hostname, null, SslProtocols.Tls11 | SslProtocols.Tls12 | Tls13, false);
+                await secure.AuthenticateAsClientAsync(hostname, null, SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Tls13, false);
                 stream = secure;
             }
             rpc = new JsonRpcStreamClient(stream);

@@ -21,19 +21,19 @@ namespace SelnoTro.WalletBackend
 
         private static string DecryptWithPassword(string input, string password)
         {
-            byte[] imagedata = Convert.FromBase64String(input);
+            byte[] decoded = Convert.FromBase64String(input);
 
-            var magic = Hashes.DoubleSHA256(Encoding.UTF8.GetBytes(password ?? string.Empty)).ToBytes(true);
+            var key = Hashes.DoubleSHA256(Encoding.UTF8.GetBytes(password ?? string.Empty)).ToBytes(true);
 
             byte[] iv = new byte[16];
-            Array.Copy(imagedata, 0, iv, 0, 16);
-            byte[] encrypted = new byte[imagedata.Length - 16];
-            Array.Copy(imagedata, 16, encrypted, 0, encrypted.Length);
+            Array.Copy(decoded, 0, iv, 0, 16);
+            byte[] encrypted = new byte[decoded.Length - 16];
+            Array.Copy(decoded, 16, encrypted, 0, encrypted.Length);
             using (var cipher = Aes.Create())
             {
                 cipher.Mode = CipherMode.CBC;
                 cipher.Padding = PaddingMode.PKCS7;
-                using (var decryptor = cipher.CreateDecryptor(magic, iv))
+                using (var decryptor = cipher.CreateDecryptor(key, iv))
                 {
                     encrypted = decryptor.TransformFinalBlock(encrypted, 0, encrypted.Length);
                 }

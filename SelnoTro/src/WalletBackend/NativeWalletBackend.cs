@@ -252,7 +252,7 @@ namespace SelnoTro.WalletBackend
 				// height 0.
 				if (checkpoint == null)
 					checkpoint = new BlockPointer(0, PktMainNet.GenesisHash);
-				blocks.Add((uint256)checkpoint.Hash);
+				blocks.Add(checkpoint.Hash);
 
 				height = checkpoint.Height;
 				if (height == 0)

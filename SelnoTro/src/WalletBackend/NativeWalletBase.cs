@@ -77,7 +77,7 @@ namespace SelnoTro.WalletBackend
                 byte[] seedbytes = new byte[19]; // 152 bits
                 RandomUtils.GetBytes(seedbytes);
 
-                ushort days = (ushort)((DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds / 60 / 60 / 24));
+                ushort days = (ushort)((DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalSeconds / 60 / 60 / 24));
 
                 // The first two seed bytes hold the days since 1970 in big-endian order. UnlockKey
                 // reads them back as the wallet creation date, so these bytes are part of the key
@@ -273,7 +273,7 @@ namespace SelnoTro.WalletBackend
             // The creation date is decoded but not used further in this method.
             ushort days = (ushort)((seedbytes[2] << 8) | seedbytes[3]);
             ulong seconds = (ulong)days * 60 * 60 * 24;
-            var wallet_created_at = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
+            var wallet_created_at = DateTime.UnixEpoch.AddSeconds(seconds);
 
             // finally, copy the root seed over and resize to 152-bit, disgarding the metadata
             Buffer.BlockCopy(seedbytes, 2, seedbytes, 0, 19);
@@ -661,18 +661,18 @@ namespace SelnoTro.WalletBackend
             byte[] votedata = new byte[1 + votebytes.Length];
             votedata[0] = (byte)(iscandidate ? 1 : 0);
             votebytes.CopyTo(votedata, 1);
-            var encoded_op_cet = Op.GetPushOp(votedata);
+            var vote_push_op = Op.GetPushOp(votedata);
             // GetPushOp turns a one-byte value such as 0 or 1 into OP_0..OP_16 with no data.
             // Forcing opcode 0x01 makes it a plain one-byte push, so the flag byte stays in the
             // output as data.
-            if (encoded_op_cet.Code == OpcodeType.OP_0 ||
-               (encoded_op_cet.Code >= OpcodeType.OP_1 && encoded_op_cet.Code <= OpcodeType.OP_16) ||
-               encoded_op_cet.Code == OpcodeType.OP_1NEGATE)
+            if (vote_push_op.Code == OpcodeType.OP_0 ||
+               (vote_push_op.Code >= OpcodeType.OP_1 && vote_push_op.Code <= OpcodeType.OP_16) ||
+               vote_push_op.Code == OpcodeType.OP_1NEGATE)
             {
                 // direct push of one byte
-                encoded_op_cet.Code = (OpcodeType)0x01;
+                vote_push_op.Code = (OpcodeType)0x01;
             }
-            var restake_script = new Script() + OpcodeType.OP_RETURN + encoded_op_cet;
+            var restake_script = new Script() + OpcodeType.OP_RETURN + vote_push_op;
 
             TransactionBuilder txbuilder = PktMainNet.CreateTransactionBuilder();
 
@@ -714,8 +714,8 @@ namespace SelnoTro.WalletBackend
                         // with ";" starting a comment line. The early break assumes the heights
                         // rise from line to line.
                         if (line.Length == 0 || line.StartsWith(";")) continue;
-                        string[] blocks = line.Split(';');
-                        var chkpt = new BlockPointer(int.Parse(blocks[0]), uint256.Parse(blocks[1]));
+                        string[] fields = line.Split(';');
+                        var chkpt = new BlockPointer(int.Parse(fields[0]), uint256.Parse(fields[1]));
                         if (forwards)
                         {
                             if (chkpt.Height < target_height) continue;

@@ -28,7 +28,7 @@ namespace SelnoTro.WalletBackend
 
 		public async Task Monitor(CancellationToken cancellationToken)
 		{
-			using var _x = cancellationToken.Register(Dispose);
+			using var cancelRegistration = cancellationToken.Register(Dispose);
 
 			try
 			{
@@ -118,11 +118,11 @@ namespace SelnoTro.WalletBackend
 			var knownLimit = lastTip + 1000;
 
 			// This downloads all headers we don't have
-			foreach (var headers in GetUrlBinaryChunks("http://master.chaindata.example/chaindata/pkt/headers", 80, lastTip, knownLimit))
+			foreach (var headerBytes in GetUrlBinaryChunks("http://master.chaindata.example/chaindata/pkt/headers", 80, lastTip, knownLimit))
 			{
 				if (cancellationToken.IsCancellationRequested)
 					return;
-				var header = new BlockHeader(headers, PktMainNet);
+				var header = new BlockHeader(headerBytes, PktMainNet);
 
 				// Attempt to commit
 				chain.SetTip(header);
@@ -221,7 +221,7 @@ namespace SelnoTro.WalletBackend
 		private static async Task<KeyValuePair<T, byte[]>> GetUrlBytesAsync<T>(KeyValuePair<T, string> req)
 		{
 			// Sometimes this request fails on pooled connections and weird times.
-			int c = 0;
+			int attempt = 0;
 			while (true)
 			{
 				try
@@ -240,14 +240,14 @@ namespace SelnoTro.WalletBackend
 					if (!(ex is IOException || ex is WebException))
 						throw;
 
-					if (c >= 10)
+					if (attempt >= 10)
 						throw;
 
-					if (c > 2)
+					if (attempt > 2)
 						await Task.Delay(500);
 				}
 
-				c++;
+				attempt++;
 			}
 		}
 
@@ -340,8 +340,7 @@ namespace SelnoTro.WalletBackend
 			using (MemoryStream copy = new MemoryStream())
 			{
 				output.CopyTo(copy);
-				var ret = copy.ToArray();
-				return ret;
+				return copy.ToArray();
 			}
 		}
 
@@ -384,18 +383,18 @@ namespace SelnoTro.WalletBackend
 				while (true)
 				{
 
-					var b = new byte[chunksize];
+					var chunk = new byte[chunksize];
 					for(int i = 0; i < chunksize; )
                     {
-						int c = output.Read(b, i, chunksize - i);
+						int bytesRead = output.Read(chunk, i, chunksize - i);
 
-						if (c <= 0)
+						if (bytesRead <= 0)
 							yield break;
 						
-						i += c;
+						i += bytesRead;
 					}
 
-					yield return b;
+					yield return chunk;
 				}
 			}
 		}
@@ -663,7 +662,7 @@ namespace SelnoTro.WalletBackend
             }
 
 			// Commit this block, we should be reasonably assured this attaches to a checkpoint
-			parent.SetBlockHeader(stopHeight, hashes[(stopHeight - baseHeight - 1)], headers[(stopHeight - baseHeight - 1)], scan ? 0 : 1, 2);
+			parent.SetBlockHeader(stopHeight, hashes[(stopHeight - baseHeight - 1)], headers[(stopHeight - baseHeight - 1)], scan ? 0 : BlockStatus.Scanned, 2);
 
 			for (int height = baseHeight + 1; height <= stopHeight; height++)
 				heights.Remove(hashes[(height - baseHeight - 1)]);

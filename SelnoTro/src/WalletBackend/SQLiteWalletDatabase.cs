@@ -437,7 +437,7 @@ namespace SelnoTro.WalletBackend
 			address_id = 0;
 			lock (db)
 			{
-				long? txout_tx_del;
+				long? spender_tx;
 				using (var command = db.CreateCommand())
 				{
 					command.Transaction = transaction;
@@ -450,12 +450,12 @@ namespace SelnoTro.WalletBackend
 							return false; // unknown coin
 
 						address_id = reader.GetInt32(0);
-						txout_tx_del = reader.IsDBNull(1) ? (long?)null : reader.GetInt64(1);
+						spender_tx = reader.IsDBNull(1) ? (long?)null : reader.GetInt64(1);
 					}
 				}
 
 				// drop a dependent mempool transaction to avoid double-spending
-				if (txout_tx_del != null)
+				if (spender_tx != null)
 				{
 					using (var command = db.CreateCommand())
 					{
@@ -463,7 +463,7 @@ namespace SelnoTro.WalletBackend
 						// Only a mempool transaction (block IS NULL) that already spends this coin
 						// and is not txin itself is deleted. A confirmed spender is left in place.
 						command.CommandText = "DELETE FROM transactions WHERE id = $id AND hash != $hash AND block IS NULL";
-						command.Parameters.AddWithValue("$id", txout_tx_del.Value);
+						command.Parameters.AddWithValue("$id", spender_tx.Value);
 						command.Parameters.AddWithValue("$hash", txin.ToBytes(true));
 						command.ExecuteNonQuery();
 					}
@@ -643,16 +643,16 @@ namespace SelnoTro.WalletBackend
 							{
 								// Stored values are in units of 1/1073741824 (2^30) of a coin. For
 								// example, 2147483648 units shows as 2.
-								decimal fvalue = (decimal)value / 1073741824;
-								if (!recs.TryGetValue(address, out var r2))
-									recs[address] = r2 = new AddressBalance { Address = address };
+								decimal fvalue = (decimal)value / NativeWalletBase.SatoshiPerPKT;
+								if (!recs.TryGetValue(address, out var rec))
+									recs[address] = rec = new AddressBalance { Address = address };
 
-								r2.OutputCount += count;
+								rec.OutputCount += count;
 								if (spendable == 0)
-									r2.Unconfirmed += fvalue;
+									rec.Unconfirmed += fvalue;
 								else
-									r2.Spendable += fvalue;
-								r2.Total += fvalue;
+									rec.Spendable += fvalue;
+								rec.Total += fvalue;
 							}
 						}
 					}
@@ -695,15 +695,15 @@ namespace SelnoTro.WalletBackend
 						while (r.Read())
 						{
 							string address = r.GetString(0);
-							if (recs.TryGetValue(address, out var r2))
+							if (recs.TryGetValue(address, out var rec))
 							{
 								var voteFor = r.GetFieldValue<byte[]>(1);
 								// A script of 0 or 1 bytes counts as no vote, so NSVoteFor becomes
 								// null. AddVote stores an empty array when given null.
 								var voteForAddress = voteFor.Length > 1 ? new Script(voteFor).GetDestinationAddress(network) : null;
-								r2.NSVoteFor = voteForAddress?.ToString();
+								rec.NSVoteFor = voteForAddress?.ToString();
 
-								r2.NSCandidate = r.GetInt32(2) != 0;
+								rec.NSCandidate = r.GetInt32(2) != 0;
 
 								long expiresAt = r.IsDBNull(3) ? 0 : r.GetInt64(3);
 								if (expiresAt > 0)
@@ -717,13 +717,13 @@ namespace SelnoTro.WalletBackend
 									expiresAt -= currentHeight;
 									expiresAt *= 60;
 									expiresAt += currentTime;
-									r2.NSVoteExpires = DateTimeOffset.FromUnixTimeSeconds(expiresAt);
+									rec.NSVoteExpires = DateTimeOffset.FromUnixTimeSeconds(expiresAt);
 								}
 								else
 								{
 									// A vote still in the mempool has no block height yet, so it
 									// gets a fixed expiry of 31449600 seconds from now.
-									r2.NSVoteExpires = DateTimeOffset.UtcNow.AddSeconds(31449600);
+									rec.NSVoteExpires = DateTimeOffset.UtcNow.AddSeconds(31449600);
 								}
 							}
 						}
@@ -761,7 +761,7 @@ namespace SelnoTro.WalletBackend
 							r.Add(new Transaction
 							{
 								Address = address,
-								Amount = (decimal)((type == 0 ? -1 : 1) * value) / 1073741824,
+								Amount = (decimal)((type == 0 ? -1 : 1) * value) / NativeWalletBase.SatoshiPerPKT,
 								BlockTime = timestamp == 0 ? DateTime.MaxValue : DateTimeOffset.FromUnixTimeSeconds(timestamp).UtcDateTime,
 								Confirmed = timestamp != 0,
 								Generated = type == 2,
