@@ -16,8 +16,6 @@ namespace SelnoTro
 {
 	internal class ElectrumLightBackend : NativeWalletBase, IWalletBackend, IDisposable
 	{
-		private const System.Security.Authentication.SslProtocols SslProtocolTls13 = (System.Security.Authentication.SslProtocols)12288;
-
 		private TcpClient client;
 		private JsonRpcStreamClient rpc;
 		private uint currentBlockHeight;
@@ -68,7 +66,7 @@ namespace SelnoTro
 			if (ssl)
 			{
 				SslStream sslstream = new SslStream(stream, false, TlsCertificateValidationCallback);
-				await sslstream.AuthenticateAsClientAsync(hostname, null, System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 | SslProtocolTls13, false);
+				await sslstream.AuthenticateAsClientAsync(hostname, null, System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13, false);
 				stream = sslstream;
 			}
 			rpc = new JsonRpcStreamClient(stream);
@@ -204,12 +202,12 @@ namespace SelnoTro
 
 		public async Task BeginResync(bool dropDb, int? startHeight)
 		{
-			foreach (var v in infobyaddress.Values)
+			foreach (var info in infobyaddress.Values)
 			{
-				v.Pending = true;
+				info.Pending = true;
 				balanceVersion++;
-				await UpdateAddress(v);
-				v.Pending = false;
+				await UpdateAddress(info);
+				info.Pending = false;
 			}
 		}
 
@@ -278,11 +276,11 @@ namespace SelnoTro
 		protected override Task GetSpendableCoins(BitcoinAddress[] addresses, Func<Coin, bool> addCoin)
 		{
 			List<CoinInfo> coins = new List<CoinInfo>();
-			foreach (var a in infobyaddress.Values)
+			foreach (var info in infobyaddress.Values)
 			{
-				if (a.Coins != null && addresses.Contains(a.Destination))
+				if (info.Coins != null && addresses.Contains(info.Destination))
 				{
-					foreach (var c in a.Coins)
+					foreach (var c in info.Coins)
 						if (c.Height != 0)
 							coins.Add(c);
 				}

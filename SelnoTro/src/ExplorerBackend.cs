@@ -32,7 +32,7 @@ namespace SelnoTro
 			// The tip height is read once, so every address is judged against the same height.
 			var info = await Get("chain", "down", "1");
 
-			var startBlockHeight = info.GetProperty("results")[0].GetProperty("height").GetUInt32();
+			var tipHeight = info.GetProperty("results")[0].GetProperty("height").GetUInt32();
 
 			var currentResultTxs = new HashSet<string>();
 
@@ -56,7 +56,7 @@ namespace SelnoTro
 						var blockheight = output.GetProperty("blockHeight").GetUInt32();
 						var txid = output.GetProperty("txid").GetString();
 						// Block height 0 means not yet mined, and such outputs are skipped.
-						if (blockheight != 0 && blockheight + required_confirmations <= startBlockHeight && !currentResultTxs.Contains(txid))
+						if (blockheight != 0 && blockheight + required_confirmations <= tipHeight && !currentResultTxs.Contains(txid))
 						{
 							currentResultTxs.Add(txid);
 							var rawTX = await GetUrlBinary("https://www.wallet-node.example/api/tx/" + Uri.EscapeDataString(txid) + "/raw");
@@ -140,9 +140,9 @@ namespace SelnoTro
 				result.Add(new AddressBalance()
 				{
 					Address = address,
-					Total = ((decimal)(ulong.Parse(addressInfo.GetProperty("balance").GetString()) + ulong.Parse(addressInfo.GetProperty("unconfirmedReceived").GetString()))) / (decimal)SatoshiPerPKT,
-					Spendable = ((decimal)(ulong.Parse(addressInfo.GetProperty("balance").GetString()) - ulong.Parse(addressInfo.GetProperty("spending").GetString()))) / (decimal)SatoshiPerPKT,
-					Unconfirmed = ((decimal)(ulong.Parse(addressInfo.GetProperty("unconfirmedReceived").GetString()))) / (decimal)SatoshiPerPKT,
+					Total = ((decimal)(ulong.Parse(addressInfo.GetProperty("balance").GetString()) + ulong.Parse(addressInfo.GetProperty("unconfirmedReceived").GetString()))) / SatoshiPerPKT,
+					Spendable = ((decimal)(ulong.Parse(addressInfo.GetProperty("balance").GetString()) - ulong.Parse(addressInfo.GetProperty("spending").GetString()))) / SatoshiPerPKT,
+					Unconfirmed = ((decimal)(ulong.Parse(addressInfo.GetProperty("unconfirmedReceived").GetString()))) / SatoshiPerPKT,
 					OutputCount = addressInfo.GetProperty("balanceCount").GetInt32()
 				});
 			}
@@ -192,7 +192,7 @@ namespace SelnoTro
 						{
 							Address = address,
 							Abandoned = false,
-							Amount = -ourInputs / 0x40000000,
+							Amount = -ourInputs / SatoshiPerPKT,
 							BlockTime = tx.TryGetProperty("blockTime", out var x) ? DateTime.Parse(x.GetString()) : DateTime.MaxValue,
 							Confirmed = tx.TryGetProperty("blockHeight", out x) && x.GetUInt32() != 0,
 							Generated = false,
@@ -208,7 +208,7 @@ namespace SelnoTro
 						{
 							Address = address,
 							Abandoned = false,
-							Amount = ourOutputs / 0x40000000,
+							Amount = ourOutputs / SatoshiPerPKT,
 							BlockTime = tx.TryGetProperty("blockTime", out var x) ? DateTime.Parse(x.GetString()) : DateTime.MaxValue,
 							Confirmed = tx.TryGetProperty("blockHeight", out x) && x.GetUInt32() != 0,
 							Generated = inputs == 0,
@@ -230,12 +230,12 @@ namespace SelnoTro
 		{
 			// Adds TLS 1.2 to the enabled protocols without removing others.
 			ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-			var find = String.Join("/", components);
+			var path = String.Join("/", components);
 			// Paths passed whole, such as a "next" link, start with "/". The slash is removed so
 			// the URL has no double slash.
-			if (find.StartsWith("/"))
-				find = find.Substring(1);
-			return GetUrl("https://explorer.pkt.cash/api/v1/PKT/pkt/" + find);
+			if (path.StartsWith("/"))
+				path = path.Substring(1);
+			return GetUrl("https://explorer.pkt.cash/api/v1/PKT/pkt/" + path);
 		}
 
 		internal static async Task<JsonElement> GetUrl(string url)

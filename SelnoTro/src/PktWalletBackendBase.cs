@@ -212,7 +212,7 @@ namespace SelnoTro
 					Address = tx.TryGetProperty("address", out val) ? val.GetString() : null,
 					Amount = tx.TryGetProperty("amount", out val) ? val.GetDecimal() : decimal.Zero,
 					TransactionID = tx.GetProperty("txid").GetString(),
-					BlockTime = tx.TryGetProperty("blocktime", out val) ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(val.GetUInt64()) : DateTime.MinValue,
+					BlockTime = tx.TryGetProperty("blocktime", out val) ? DateTime.UnixEpoch.AddSeconds(val.GetUInt64()) : DateTime.MinValue,
 					Confirmed = tx.TryGetProperty("blocktime", out val),
 					Abandoned = tx.TryGetProperty("abandoned", out val) && val.GetBoolean(),
 					Generated = tx.TryGetProperty("generated", out val) && val.GetBoolean(),
@@ -224,8 +224,7 @@ namespace SelnoTro
 
 		public async Task<string> GetPrivateKey(string address)
 		{
-			var privkeyRes = await Call("dumpprivkey", address);
-			var result = privkeyRes.GetString();
+			var result = (await Call("dumpprivkey", address)).GetString();
 
 			try
 			{
@@ -250,8 +249,7 @@ namespace SelnoTro
 
 		public async Task<byte[]> GetSecretKey(string name)
 		{
-			var secretRes = await Call("getsecret", name);
-			return NBitcoin.DataEncoders.Encoders.Hex.DecodeData(secretRes.GetString());
+			return NBitcoin.DataEncoders.Encoders.Hex.DecodeData((await Call("getsecret", name)).GetString());
 		}
 
 		public virtual void Dispose()

@@ -674,7 +674,7 @@ namespace SelnoTro.Miner
 				}
 				lock (waiter) {
 					if (stop || poller != Thread.CurrentThread) break;
-					Monitor.Wait (waiter, (int)(1000 * 10));
+					Monitor.Wait (waiter, 1000 * 10);
 					if(stop || poller != Thread.CurrentThread) break;
 				}
 			}

@@ -92,9 +92,9 @@ namespace SelnoTro.Miner
 			// it stops for good once the miner is disposed.
 			if (disposed) return;
 
-			object[] x = (object[])ar.AsyncState;
-			byte[] buf = (byte[])x[0];
-			int pos = (int)x [1];
+			object[] state = (object[])ar.AsyncState;
+			byte[] buf = (byte[])state[0];
+			int pos = (int)state [1];
 			int len;
 			try {
 				len = minerProcess.StandardOutput.BaseStream.EndRead (ar);

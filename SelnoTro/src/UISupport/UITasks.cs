@@ -214,7 +214,7 @@ namespace SelnoTro.UISupport
                         string address = balance.Address;
                         // Only addresses the caller asked for that hold at least 0.001 spendable
                         // are folded; others are left untouched.
-                        if (addresses.Contains(address) && balance.Spendable >= (decimal)0.001)
+                        if (addresses.Contains(address) && balance.Spendable >= 0.001m)
                         {
                             int outputCount = balance.OutputCount;
                             tasks[address] = outputCount;
@@ -229,14 +229,14 @@ namespace SelnoTro.UISupport
 
                     // Each SendFrom call is counted as folding up to this many outputs; an address
                     // with 3000 outputs takes three passes (1460, 1460, 80).
-                    const int outputsPerAddress = 0x5b4;
+                    const int outputsPerSend = 1460;
 
                     int foldCount = 0;
                     foreach (var task in tasks)
                     {
                         try
                         {
-                            for (int offset = 0; offset < task.Value; offset += outputsPerAddress)
+                            for (int offset = 0; offset < task.Value; offset += outputsPerSend)
                             {
                                 if (indicator.CancellationToken.IsCancellationRequested)
                                 {
@@ -258,7 +258,7 @@ namespace SelnoTro.UISupport
                                 // The last pass adds only the remainder, so foldCount reaches
                                 // totalCount exactly when every address is finished; with 3000
                                 // outputs the passes add 1460, 1460 and 80.
-                                foldCount += Math.Min(outputsPerAddress, task.Value - offset);
+                                foldCount += Math.Min(outputsPerSend, task.Value - offset);
 
                                 // totalCount is at least 1 here, since this line runs only when
                                 // some address added a positive output count.
@@ -365,18 +365,18 @@ namespace SelnoTro.UISupport
                 seed = string.Empty;
             }
 
-            bool newSeed = true, hex = false;
+            bool newSeed = true, pktwalletSeed = false;
             if (seed.Length > 0)
             {
                 int wordCount = seed.Split(new char[] { ' ' }).Length;
 
-                // A 15-word seed goes to pktwallet when it is available. A 12-word seed leaves hex
-                // false and always uses the native wallet.
+                // A 15-word seed goes to pktwallet when it is available. A 12-word seed leaves
+                // pktwalletSeed false and always uses the native wallet.
                 if (wordCount == 15 || wordCount == 12)
                 {
                     if (wordCount == 15)
                     {
-                        hex = true;
+                        pktwalletSeed = true;
                     }
                 }
                 else if (System.Text.RegularExpressions.Regex.IsMatch(seed, "^([A-Fa-f0-9]{2})+$"))
@@ -384,7 +384,7 @@ namespace SelnoTro.UISupport
                     // A hex string is treated as an existing seed, so pktwallet can use it even
                     // with an empty passphrase.
                     newSeed = false;
-                    hex = true;
+                    pktwalletSeed = true;
                 }
                 else
                 {
@@ -407,8 +407,8 @@ namespace SelnoTro.UISupport
             {
 
                 // pktwallet is used only with a passphrase or an imported hex seed, and only for
-                // hex-style seeds; all else uses the native wallet.
-                if (PktWalletBackend.CanUsePktwallet() && (passphrase.Length > 0 || !newSeed) && hex)
+                // pktwallet-style seeds; all else uses the native wallet.
+                if (PktWalletBackend.CanUsePktwallet() && (passphrase.Length > 0 || !newSeed) && pktwalletSeed)
                 {
                     string? pktWalletPath = null;
                     bool useDefaultPath = false;
