@@ -34,17 +34,17 @@ namespace RalteTix
 
         private async void button1_Click(object sender, EventArgs e)
         {
-            var walletCreationTask = await UITasks.CreateStandardWallet(new WalletUISupport(this),
+            var creationResult = await UITasks.CreateStandardWallet(new WalletUISupport(this),
                 this.radAction.SelectedKey == "restore",
                 txtWalletSeed.Text, txtWalletPassphrase.Text, txtRepeatPassphrase.Text, txtWalletName.Text);
             // On failure the dialog stays open with the entered values so the user can correct
             // them.
-            if (!walletCreationTask.Item1)
+            if (!creationResult.Item1)
                 return;
-            Profile = walletCreationTask.Item2;
+            Profile = creationResult.Item2;
 
             // The seed appears only in this message, so the user must copy it here.
-            MessageBox.Show(this, $"The wallet has been created. Your wallet seed is: {walletCreationTask.Item3}. Please write down your wallet seed and memorize your wallet passphrase!", Title);
+            MessageBox.Show(this, $"The wallet has been created. Your wallet seed is: {creationResult.Item3}. Please write down your wallet seed and memorize your wallet passphrase!", Title);
             Result = DialogResult.Ok;
             Close();
         }

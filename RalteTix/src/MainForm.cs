@@ -96,7 +96,7 @@ namespace RalteTix
 			
 			ButtonMenuItem fileMenuItem;
 
-			// Install N application menu items first.
+			// Install the application menu items first.
 			int menuItemOrder = 0;
 			// On macOS the app menu and Edit menu come from the system, so custom menus are
 			// ordered after Edit.
@@ -105,7 +105,7 @@ namespace RalteTix
 				Menu.IncludeSystemItems = MenuBarSystemItems.Common;
 				fileMenuItem = Menu.Items.GetSubmenu("File", 0);
 				// Custom menus start one position after Edit.
-				menuItemOrder = ((MenuItem)Menu.Items.GetSubmenu("Edit", 0)).Order + 1;
+				menuItemOrder = Menu.Items.GetSubmenu("Edit", 0).Order + 1;
 			}
 			else
 			{
@@ -270,8 +270,7 @@ namespace RalteTix
 				return;
 			try
 			{
-				int height = int.Parse(form.Value);
-				await walletd.BeginResync(false, height);
+				await walletd.BeginResync(false, int.Parse(form.Value));
 			}
 			catch (Exception ex)
 			{
@@ -701,8 +700,7 @@ namespace RalteTix
 			{
 				foreach (AddressGridItem addr in lvwAddresses.SelectedItems)
 				{
-					string key = await walletd.GetPrivateKey(addr.Address);
-					keys.Add(key);
+					keys.Add(await walletd.GetPrivateKey(addr.Address));
 				}
 			}
 			catch (Exception ex)

@@ -68,11 +68,11 @@ namespace RalteTix
 
             // A typed address not in the list is taken from the text, so any address may be
             // stored.
-            settings.MiningWalletAddress = (string)cmbWalletAddress.SelectedKey ?? cmbWalletAddress.Text;
+            settings.MiningWalletAddress = cmbWalletAddress.SelectedKey ?? cmbWalletAddress.Text;
             settings.MiningThreads = (int)nudThreads.Value;
             settings.MiningAutoStart = chkAutoStart.Checked == true;
             // With no mode selected, mode 0 is stored.
-            settings.MinerMode = Int32.Parse((string)cmbMinerMode.SelectedKey ?? "0");
+            settings.MinerMode = Int32.Parse(cmbMinerMode.SelectedKey ?? "0");
             settings.Save();
 
             Result = DialogResult.Yes;

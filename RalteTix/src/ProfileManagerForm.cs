@@ -240,8 +240,7 @@ namespace RalteTix
             if (MessageBox.Show(this, "The selected profile and the associated wallet database will be deleted. Please make sure you have backed up your seed words and passphrase in case you need to restore the wallet later. Are you sure you want to continue?", this.Title, MessageBoxButtons.YesNo, MessageBoxType.Warning, MessageBoxDefaultButton.No) != DialogResult.Yes)
                 return;
 
-            var files = profile.GetFilesToDelete();
-            foreach (var file in files)
+            foreach (var file in profile.GetFilesToDelete())
             {
                 // Stops at the first file that cannot be trashed, so some files may remain; the
                 // list is reloaded either way.

@@ -136,8 +136,7 @@ namespace RalteTix
 
         void cmbBackendType_SelectedIndexChanged(object sender, EventArgs e)
         {
-            var type = cmbBackendType.SelectedKey;
-            switch (type)
+            switch (cmbBackendType.SelectedKey)
             {
                 case "pktnative":
                 case "pktwallet":

@@ -80,10 +80,10 @@ namespace RalteTix
                     Environment.NewLine + ex.Message, this.Title, MessageBoxButtons.OK, MessageBoxType.Warning, MessageBoxDefaultButton.Yes);
                 return;
             }
-            var backendItems = new List<ListViewItem>();
+            var items = new List<ListViewItem>();
             foreach (var foundAddress in foundAddresses)
             {
-                backendItems.Add(new ListViewItem()
+                items.Add(new ListViewItem()
                 {
                     Address = foundAddress.Item1,
                     Balance = PktWalletUtil.FormatPktAmount(foundAddress.Item4, false),
@@ -92,7 +92,7 @@ namespace RalteTix
                     Legacy = foundAddress.Item3,
                 });
             }
-            lvwResults.DataStore = backendItems;
+            lvwResults.DataStore = items;
         }
 
         private async void btnImportAddresses_Click(object sender, EventArgs e)

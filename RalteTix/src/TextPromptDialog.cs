@@ -130,8 +130,6 @@ namespace RalteTix
         /// </summary>
         private async void btnConfirm_Click(object sender, EventArgs e)
         {
-            GC.KeepAlive(Value);
-
             btnCancel.Enabled = btnConfirm.Enabled = txtInput.Enabled = false;
 
             bool success = true;

@@ -85,7 +85,7 @@ namespace RalteTix
         /// <summary>
         /// Total balance of ticked rows, shown in the confirmation as the weight of the vote.
         /// </summary>
-        private decimal CalculateMaximumAmount()
+        private decimal CalculateSelectedBalance()
         {
             decimal sum = 0;
             if (lvwSourceAddresses.DataStore != null)
@@ -121,10 +121,10 @@ namespace RalteTix
             }
 
             // A picked wallet address wins; otherwise the typed text is the vote target.
-            string sendTo = cmbSendTo.SelectedKey ?? cmbSendTo.Text;
+            string voteFor = cmbSendTo.SelectedKey ?? cmbSendTo.Text;
             if (MessageBox.Show(this, String.Format("You are about to vote for {0} using {1} from {2} addresses, {3} as a candidate. A small transaction fee will be deducted from your balance. Are you sure you want to continue?",
-                sendTo,
-                PktWalletUtil.FormatPktAmount(CalculateMaximumAmount(), false),
+                voteFor,
+                PktWalletUtil.FormatPktAmount(CalculateSelectedBalance(), false),
                 sourceAddresses.Count,
                 chkCandidacy.Checked.GetValueOrDefault() ? "apply" : "withdraw"
                 ), this.Title, MessageBoxButtons.YesNo, MessageBoxType.Question, MessageBoxDefaultButton.No) != DialogResult.Yes) return;
@@ -146,7 +146,7 @@ namespace RalteTix
                             break;
                         // One transaction per address; a failure stops the loop and later
                         // addresses are not voted.
-                        await walletd.SetVote(address, sendTo, chkCandidacy.Checked.GetValueOrDefault());
+                        await walletd.SetVote(address, voteFor, chkCandidacy.Checked.GetValueOrDefault());
                     }
                 }
                 catch (Exception ex)
